@@ -1,0 +1,317 @@
+using ObmeDor.Model;
+using ObmeDor.Services;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace ObmeDor.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class BookDetail : ContentPage
+    {
+        private Label title1;
+        private Frame fcart;
+        private Label cart;
+        private Label username;
+        private Label deladdr;
+        private Label billdate;
+        private ListView lstBook;
+        private Frame nocart;
+        private ContentView popup;
+        private ActivityIndicator activityIndicator;
+
+        public BookDetail()
+        {
+
+            InitializeComponent();
+            Shell.SetTabBarIsVisible(this, false);
+        }
+
+        private void InitializeComponent()
+        {
+            Shell.SetTabBarIsVisible(this, false);
+
+            var titleGrid = new Grid
+            {
+                VerticalOptions = LayoutOptions.FillAndExpand,
+                HorizontalOptions = LayoutOptions.FillAndExpand,
+                Margin = new Thickness(0, 0, 2, 0),
+                ColumnSpacing = 1,
+                Padding = new Thickness(5)
+            };
+            Grid.SetRow(titleGrid, 0);
+            titleGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(0.7, GridUnitType.Star) });
+            titleGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(0.4, GridUnitType.Star) });
+
+            title1 = new Label
+            {
+                Text = "",
+                Style = (Style)Application.Current.Resources["tabTitle"]
+            };
+            Grid.SetColumn(title1, 0);
+            titleGrid.Children.Add(title1);
+
+            var titleButtons = new StackLayout { Orientation = StackOrientation.Horizontal };
+            Grid.SetColumn(titleButtons, 1);
+
+            var cartLayout = new AbsoluteLayout { WidthRequest = 36 };
+            var cartTap = new TapGestureRecognizer();
+            cartTap.Tapped += Cart_Clicked;
+            cartLayout.GestureRecognizers.Add(cartTap);
+
+            var cartImage = new Image
+            {
+                Source = "cart.png",
+                VerticalOptions = LayoutOptions.Center,
+                HeightRequest = 34.6,
+                WidthRequest = 34.6
+            };
+            AbsoluteLayout.SetLayoutBounds(cartImage, new Rectangle(0, 0, 1, 1));
+            AbsoluteLayout.SetLayoutFlags(cartImage, AbsoluteLayoutFlags.All);
+            cartLayout.Children.Add(cartImage);
+
+            fcart = new Frame
+            {
+                HasShadow = false,
+                CornerRadius = 10,
+                IsClippedToBounds = true,
+                BorderColor = (Color)Application.Current.Resources["CartColor"],
+                Padding = new Thickness(0)
+            };
+            AbsoluteLayout.SetLayoutBounds(fcart, new Rectangle(0.9, -0.1, AbsoluteLayout.AutoSize, AbsoluteLayout.AutoSize));
+            AbsoluteLayout.SetLayoutFlags(fcart, AbsoluteLayoutFlags.PositionProportional);
+
+            var cartBadge = new StackLayout { BackgroundColor = (Color)Application.Current.Resources["CartColor"] };
+            cart = new Label
+            {
+                FontSize = 10,
+                TextColor = Color.White,
+                HorizontalTextAlignment = TextAlignment.Center,
+                VerticalTextAlignment = TextAlignment.Center,
+                WidthRequest = 18,
+                HeightRequest = 18
+            };
+            cartBadge.Children.Add(cart);
+            fcart.Content = cartBadge;
+            cartLayout.Children.Add(fcart);
+            titleButtons.Children.Add(cartLayout);
+
+            var homeImage = new Image
+            {
+                Source = "home.png",
+                Aspect = Aspect.AspectFit,
+                HeightRequest = 34.6,
+                WidthRequest = 34.6
+            };
+            var homeTap = new TapGestureRecognizer();
+            homeTap.Tapped += Home_Clicked;
+            homeImage.GestureRecognizers.Add(homeTap);
+            titleButtons.Children.Add(homeImage);
+            titleGrid.Children.Add(titleButtons);
+
+            Shell.SetTitleView(this, titleGrid);
+
+            var pageLayout = new AbsoluteLayout
+            {
+                HorizontalOptions = LayoutOptions.FillAndExpand,
+                VerticalOptions = LayoutOptions.FillAndExpand
+            };
+
+            var mainStack = new StackLayout
+            {
+                HorizontalOptions = LayoutOptions.FillAndExpand,
+                VerticalOptions = LayoutOptions.FillAndExpand,
+                Spacing = 0
+            };
+            AbsoluteLayout.SetLayoutBounds(mainStack, new Rectangle(0, 0, 1, 1));
+            AbsoluteLayout.SetLayoutFlags(mainStack, AbsoluteLayoutFlags.All);
+
+            var headerStack = new StackLayout
+            {
+                HorizontalOptions = LayoutOptions.FillAndExpand,
+                Margin = new Thickness(5),
+                Spacing = 2
+            };
+            username = new Label
+            {
+                FontSize = 14,
+                TextColor = Color.Black,
+                FontFamily = (string)Application.Current.Resources["BoldFont"]
+            };
+            headerStack.Children.Add(username);
+            deladdr = new Label
+            {
+                FontSize = 14,
+                TextColor = Color.Black,
+                FontFamily = (string)Application.Current.Resources["BoldFont"]
+            };
+            headerStack.Children.Add(deladdr);
+            billdate = new Label
+            {
+                FontSize = 14,
+                TextColor = Color.Black,
+                FontFamily = (string)Application.Current.Resources["BoldFont"]
+            };
+            headerStack.Children.Add(billdate);
+            mainStack.Children.Add(headerStack);
+
+            var separator = new BoxView
+            {
+                HeightRequest = 2,
+                Color = (Color)Application.Current.Resources["GrayColor"]
+            };
+            mainStack.Children.Add(separator);
+
+            lstBook = new ListView
+            {
+                SelectionMode = ListViewSelectionMode.None,
+                HasUnevenRows = true,
+                SeparatorVisibility = SeparatorVisibility.None,
+                Footer = ""
+            };
+            var bookTemplateLoader = new BookItemTemplate { root = this };
+            var bookTemplate = new DataTemplate(bookTemplateLoader.LoadDataTemplate);
+            bookTemplateLoader.parentValues = new object[] { bookTemplate, lstBook, mainStack, pageLayout, this };
+            lstBook.ItemTemplate = bookTemplate;
+            mainStack.Children.Add(lstBook);
+
+            nocart = new Frame
+            {
+                IsClippedToBounds = true,
+                HasShadow = false,
+                Padding = new Thickness(0),
+                BackgroundColor = Color.White,
+                IsVisible = false,
+                BorderColor = Color.Gray,
+                Margin = new Thickness(10)
+            };
+            var noCartStack = new StackLayout
+            {
+                Orientation = StackOrientation.Horizontal,
+                Padding = new Thickness(5),
+                HorizontalOptions = LayoutOptions.FillAndExpand,
+                Spacing = 1
+            };
+            var noCartLabel = new Label
+            {
+                Text = "No Booking Details available",
+                FontSize = 18,
+                FontAttributes = FontAttributes.Bold,
+                HorizontalTextAlignment = TextAlignment.Start,
+                VerticalTextAlignment = TextAlignment.Center,
+                LineBreakMode = LineBreakMode.WordWrap,
+                FontFamily = (string)Application.Current.Resources["BoldFont"]
+            };
+            noCartStack.Children.Add(noCartLabel);
+            nocart.Content = noCartStack;
+            mainStack.Children.Add(nocart);
+            pageLayout.Children.Add(mainStack);
+
+            popup = new ContentView
+            {
+                BackgroundColor = Color.FromHex("#C0808080"),
+                Padding = new Thickness(10, 0),
+                IsVisible = false
+            };
+            AbsoluteLayout.SetLayoutBounds(popup, new Rectangle(0, 0, 1, 1));
+            AbsoluteLayout.SetLayoutFlags(popup, AbsoluteLayoutFlags.All);
+
+            activityIndicator = new ActivityIndicator
+            {
+                VerticalOptions = LayoutOptions.Center,
+                HorizontalOptions = LayoutOptions.Center,
+                IsRunning = true
+            };
+            AbsoluteLayout.SetLayoutBounds(activityIndicator, new Rectangle(0.5, 0.5, 100, 100));
+            AbsoluteLayout.SetLayoutFlags(activityIndicator, AbsoluteLayoutFlags.PositionProportional);
+            popup.Content = activityIndicator;
+            pageLayout.Children.Add(popup);
+
+            Content = pageLayout;
+        }
+
+        protected async override void OnAppearing()
+        {
+            base.OnAppearing();
+            lstBook.ItemsSource = GlobalClass.Sharable.GetBookIdentitys();
+            // async void inside Task.Run returns at the first await, so this await does not wait
+            // for the order call to finish; the overlay, not this line, covers the load.
+            await Task.Run(() => CartDetailsCall());
+        }
+
+        private void Back(object sender, EventArgs e)
+        {
+            Shell.Current.Navigation.PopAsync();
+        }
+        /// <summary>
+        /// Runs on a worker thread via Task.Run, so every control update is marshalled with
+        /// Device.BeginInvokeOnMainThread; touching labels or the overlay directly here would fail
+        /// off the UI thread.
+        /// </summary>
+        async void CartDetailsCall()
+        {
+            Device.BeginInvokeOnMainThread(() => { activityIndicator.IsRunning = true; popup.IsVisible = true; });
+
+            try
+            {
+                using (GlobalClient client = new GlobalClient())
+                {
+                    var tblItemdetails = await client.GetAsync("sp_ListOrder?Customerid=" + GlobalClass.Sharable.CustomerId +
+                        "&OrderID=" + GlobalClass.Sharable.Orderid+"&Functionid="+82331);
+                    if (tblItemdetails != null)
+                    {
+                        List<tblCartModel> tblCart = tblItemdetails.tblCarts;
+                        if (tblCart != null && tblCart.Count != 0)
+                        {
+                            // Total is the sum of rate times quantity over all cart rows, e.g. 2 ×
+                            // 150 + 1 × 75 = 375, shown as "Total : 375.00".
+                            decimal stotal = 0;
+                            for (int j = 0; j < tblCart.Count; j++)
+                            {
+                                stotal = stotal + (tblCart[j].itemrate * tblCart[j].itemqty);
+                            }
+                            Device.BeginInvokeOnMainThread(() => { 
+                                // Date, office and district come from the first row only, so rows
+                                // are assumed to share one order header.
+                                username.Text = $@"Ordered on {tblCart[0].OrderDateTime.ToShortDateString()}";
+                                deladdr.Text = $@"Delievery Office : {tblCart[0].Address} {Environment.NewLine} District {tblCart[0].Districtname}";
+                                billdate.Text = $@"Total : {stotal}.00";
+                            });
+                            
+                            Device.BeginInvokeOnMainThread(() => { nocart.IsVisible = false; });
+                        }
+                        else
+                        {
+                            Device.BeginInvokeOnMainThread(() => { nocart.IsVisible = true; });
+                            // An empty or missing cart list resets the shared cart count to "0" as
+                            // well as showing the notice.
+                            GlobalClass.Sharable.CartCount = "0";
+                        }
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                Device.BeginInvokeOnMainThread(async () => await Navigation.PushModalAsync(new ObmeDor.Services.Dailog.DailogPage(GlobalClass.Sharable.GlobalMsg(0), "Okay")));
+            }
+
+            // Reached after both success and the caught failure, so the overlay is always hidden
+            // once the call ends.
+            Device.BeginInvokeOnMainThread(() => { activityIndicator.IsRunning = false; popup.IsVisible = false; });
+        }
+
+        private void Cart_Clicked(object sender, EventArgs e)
+        {
+            Shell.Current.GoToAsync("///Cart");
+        }
+
+        private void Home_Clicked(object sender, EventArgs e)
+        {
+            Shell.Current.GoToAsync("///Home");
+        }
+    }
+
+}

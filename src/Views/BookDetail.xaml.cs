@@ -1,0 +1,186 @@
+using Newtonsoft.Json;
+using ObmeDor.Models;
+using System;
+using System.Linq;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using System.Net.Http;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace ObmeDor.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class BookDetail : ContentPage
+    {
+        private bool isTap = false;
+        private int cOrd;
+
+        public BookDetail()
+        {
+            this.InitializeComponent();
+
+            Shell.SetBackButtonBehavior(this, new BackButtonBehavior
+            {
+                Command = new Command(() =>
+                {
+                    GoBack();
+                }),
+            });
+        }
+
+        public BookDetail(int rorder)
+        {
+            this.InitializeComponent();
+
+            this.Title = "Order No : " + rorder.ToString();
+            title1.Text = "Order No : " + rorder.ToString();
+            popup.IsVisible = true;
+            activityIndicator.IsRunning = true;
+            cOrd = rorder;
+
+            Shell.SetBackButtonBehavior(this, new BackButtonBehavior
+            {
+                Command = new Command(() =>
+                {
+                    GoBack();
+                }),
+            });
+        }
+
+        protected override void OnAppearing()
+        {
+            // Runs on every appearance, so coming back from Cart refreshes the badge. Neither call
+            // is awaited: both fetches run together and finish after base.OnAppearing.
+            GetCart();
+            GetBooking();
+
+            base.OnAppearing();
+        }
+
+        #region Methods
+        private async void GetCart()
+        {
+            try
+            {
+                fcart.IsVisible = false;
+
+                HttpClient httpClient = new HttpClient();
+                string httpea = "unid=" + App.pDeviceId;
+
+                var response1 = await httpClient.GetStringAsync("https://orders.example/getCart.aspx?" + httpea);
+                var dymFood2 = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response1);
+
+                int gcart = short.Parse(dymFood2[0]["CNT"].ToString());
+
+                cart.Text = gcart.ToString();
+
+                if (gcart != 0)
+                {
+                    fcart.IsVisible = true;
+                }
+                else
+                {
+                    fcart.IsVisible = false;
+                }
+            }
+            catch (Exception) { }
+        }
+
+        private async void GetBooking()
+        {
+            try
+            {
+                HttpClient httpClient1 = new HttpClient();
+                string httpea1 = "unid=" + App.pDeviceId;
+                httpea1 += "&type=" + "O";
+                httpea1 += "&option=" + "details";
+                httpea1 += "&cnd=" + cOrd.ToString();
+
+                var i1 = await httpClient1.GetStringAsync("https://orders.example/getBooking.aspx?" + httpea1);
+                var dymFood1 = JsonConvert.DeserializeObject<List<OrderDet>>(i1);
+                lstBook.ItemsSource = dymFood1;
+
+                // An empty list leaves the header labels blank; only the first line fills name,
+                // date and address.
+                if (dymFood1.Count != 0)
+                {
+                    var oItem = dymFood1.ElementAt(0);
+                    username.Text = oItem.USERNAME;
+                    billdate.Text = oItem.BILLDATE;
+                    // The address arrives with <br/> breaks. A null PAR_ADD1 throws, and the catch
+                    // leaves the address blank.
+                    deladdr.Text = "Delivery Address : " + oItem.PAR_ADD1.Replace("<br/>", Environment.NewLine);
+                }
+            }
+            catch (Exception) { }
+
+            // Placed after the try/catch so the loading popup closes whether the fetch succeeds or
+            // fails.
+            popup.IsVisible = false;
+            activityIndicator.IsRunning = false;
+        }
+
+        async void GoBack()
+        {
+            // wait till pop gets finished
+            await Navigation.PopAsync();
+        }
+
+        protected override bool OnBackButtonPressed()
+        {
+            GoBack();
+            // Returning true stops the default pop, so hardware back goes through GoBack like the
+            // Shell back button.
+            return true;
+        }
+        #endregion
+
+        #region Button Clicks
+        async void Cart_Clicked(object sender, EventArgs e)
+        {
+            if (isTap == false)
+            {
+                isTap = true;
+
+                // isTap stays set until the push completes, so repeated taps are ignored.
+                await Navigation.PushAsync(new Cart(), false);
+
+                isTap = false;
+            }
+        }
+
+        void Close_Clicked(object sender, EventArgs e)
+        {
+            popup.IsVisible = false;
+        }
+
+        void Back_Tapped(object sender, EventArgs e)
+        {
+            if (isTap == false)
+            {
+                isTap = true;
+
+                // This will pop the current page off the navigation stack
+                GoBack();
+
+                // GoBack is not awaited, so the flag clears before the pop finishes.
+                isTap = false;
+            }
+        }
+
+        void Home_Clicked(object sender, EventArgs e)
+        {
+            if (isTap == false)
+            {
+                isTap = true;
+                // Replacing MainPage drops the whole navigation stack.
+                Application.Current.MainPage = new AppShell();
+
+                isTap = false;
+            }
+        }
+        #endregion
+    }
+}

@@ -1,0 +1,164 @@
+using Plugin.DeviceInfo;
+using ObmeDor.Models;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net.Http;
+using Newtonsoft.Json;
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace ObmeDor.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class Booking : ContentPage
+    {
+        /// <summary>
+        /// One flag shared by all tap handlers, so only one navigation can start at a time.
+        /// </summary>
+        private bool isTap;
+        string cType;
+
+        public Booking()
+        {
+            InitializeComponent();
+            popup.IsVisible = true;
+            activityIndicator.IsRunning = true;
+        }
+
+        public Booking(string rType)
+        {
+            InitializeComponent();
+            popup.IsVisible = true;
+            activityIndicator.IsRunning = true;
+            cType = rType;
+            // Only "C" gets the custom title. The parameterless constructor keeps the XAML title.
+            title1.Text = cType == "C" ? "Custom Order Booking" : "Booking";
+
+        }
+
+        protected override void OnAppearing()
+        {
+            // Both calls are async void and run concurrently, so OnAppearing returns before either
+            // finishes. They run on every appearance, so coming back from Cart refreshes the
+            // badge.
+            GetCart();
+            GetBooking();
+            base.OnAppearing();
+        }
+
+        private async void GetCart()
+        {
+            try
+            {
+                fcart.IsVisible = false;
+                var client = new HttpClient();
+                var searchForHttpUrl = "?";
+                searchForHttpUrl += "unid=" + App.pDeviceId;
+                var response = await client.GetStringAsync("https://orders.example/getCart.aspx" + searchForHttpUrl);
+                var objs = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response);
+                var cartCount = Int16.Parse(objs[0]["CNT"].ToString());
+                cart.Text = cartCount.ToString();
+                if (cartCount != 0)
+                {
+                    fcart.IsVisible = true;
+                }
+                else
+                {
+                    fcart.IsVisible = false;
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+        private async void GetBooking()
+        {
+            try
+            {
+                var client = new HttpClient();
+                var searchForHttpUrl = "?";
+                searchForHttpUrl = searchForHttpUrl +
+                                   "unid=" + App.pDeviceId;
+                searchForHttpUrl = searchForHttpUrl + "&type=O";
+                searchForHttpUrl = searchForHttpUrl + "&option=summary";
+                searchForHttpUrl = searchForHttpUrl + "&cnd=";
+                var httpUrl = "https://orders.example/getBooking.aspx" + searchForHttpUrl;
+                var response = await client.GetStringAsync(httpUrl);
+
+                var _OrderDet = JsonConvert.DeserializeObject<List<OrderDet>>(response);
+
+                if (_OrderDet.LongCount() != 0)
+                {
+                    lstBook.ItemsSource = _OrderDet;
+                    lstBook.IsVisible = true;
+                    nocart.IsVisible = false;
+                }
+                else
+                {
+                    lstBook.IsVisible = false;
+                    nocart.IsVisible = true;
+                }
+            }
+            catch (Exception)
+            {
+            }
+
+            // Runs after the try/catch, so the spinner is cleared on success, on an empty list and
+            // on any failure.
+            popup.IsVisible = false;
+            activityIndicator.IsRunning = false;
+        }
+        private void Back_Tapped(object sender, EventArgs e)
+        {
+            if (isTap) { return; }
+
+            isTap = true;
+
+            GoBack();
+
+            isTap = false;
+        }
+        private void GoBack()
+        {
+            Application.Current.MainPage = new AppShell();
+        }
+        private async void Cart_Clicked(object sender, EventArgs e)
+        {
+            if (isTap) { return; }
+
+            isTap = true;
+
+            await Navigation.PushAsync(new Cart(), false);
+
+            isTap = false;
+        }
+
+        private async void LstBook_ItemTapped(object sender, ItemTappedEventArgs e)
+        {
+            // Ignores repeat taps while the push is awaited.
+            if (isTap) { return; }
+
+            isTap = true;
+
+            var _Item = e.Item as OrderDet;
+
+
+            await Navigation.PushAsync(new BookDetail((int)_Item.ORDNO));
+
+            isTap = false;
+        }
+
+
+        /// <summary>
+        /// Returning true consumes the hardware back press; the shell is rebuilt instead of
+        /// popping.
+        /// </summary>
+        protected override bool OnBackButtonPressed()
+        {
+            Application.Current.MainPage = new AppShell();
+            return true;
+        }
+    }
+}

@@ -1,0 +1,237 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using Newtonsoft.Json;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+using Xamarin.Essentials;
+
+namespace ObmeDor.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class ContactUS : ContentPage
+    {
+        bool isTap;
+        string callno = null;
+        string[] paymentlink;
+        public ContactUS()
+        {
+            InitializeComponent();
+        }
+
+        protected override void OnAppearing()
+        {
+            // The overlay is cleared only by GetData. GetCart runs alongside it and never touches
+            // the overlay.
+            popup.IsVisible = true;
+            activityIndicator.IsRunning = true;
+            GetCart();
+            GetData();
+
+            base.OnAppearing();
+        }
+        private async void GetCart()
+        {
+            try
+            {
+                // Hidden first so that a failed request or a zero count leaves no badge.
+                fcart.IsVisible = false;
+                HttpClient client = new HttpClient();
+                var varunid = $"unid=" + App.pDeviceId;
+                string str = await client.GetStringAsync("https://shop-api.example/getCart.aspx?" + varunid);
+                var obj = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(str);
+                // A count outside the short range throws, and the badge stays hidden.
+                var tp = short.Parse(obj[0]["CNT"].ToString());
+
+                if (tp != 0)
+                {
+                    cart.Text = tp.ToString();
+                    fcart.IsVisible = true;
+                }
+                else
+                {
+                    fcart.IsVisible = false;
+                }
+            }
+            catch (Exception ex)
+            {
+            }
+        }
+        private async void GetData()
+        {
+            try
+            {
+                HttpClient client = new HttpClient();
+                string str = await client.GetStringAsync("https://shop-api.example/getCDet.aspx?unid=" + App.pDeviceId);
+                var obj = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(str);
+
+                compname.Text = obj[0]["COMPNAME"].ToString();
+                addr.Text = obj[0]["CONTACT"].ToString();
+                mobno.Text = obj[0]["TELNO1"].ToString();
+                email.Text = obj[0]["EMAIL"].ToString();
+                callno = obj[0]["CALLNO"].ToString();
+                if (!string.IsNullOrWhiteSpace(obj[0]["PAYLINK"].ToString()))
+                {
+                    // PAYLINK holds up to two links separated by "`!~". The first is shown as
+                    // PAYTM and the second as Google Play. Any further parts are ignored.
+                    paymentlink = obj[0]["PAYLINK"].ToString().Split(new[] { "`!~" }, StringSplitOptions.None);
+                    if (!string.IsNullOrWhiteSpace(paymentlink[0]))
+                    {
+                        lblpaylink1.Text = "PAYTM : " + paymentlink[0];
+                    }
+                    else
+                    {
+                        paylink1.IsVisible = false;
+                    }
+                    // With no separator there is only one part, so the second link row is hidden.
+                    if (paymentlink.Length > 1)
+                    {
+                        if (!string.IsNullOrWhiteSpace(paymentlink[1]))
+                        {
+                            lblpaylink2.Text = "Google Play : " + paymentlink[1];
+
+                        }
+                        else
+                        {
+                            paylink2.IsVisible = false;
+                        }
+                    }
+                    else
+                    {
+                        paylink2.IsVisible = false;
+                    }
+
+                }
+                else
+                {
+                    paylink1.IsVisible = false;
+                    paylink2.IsVisible = false;
+                }
+                // The overlay is cleared both here and in the catch, so a failed request never
+                // leaves the page blocked.
+                activityIndicator.IsRunning = false;
+                popup.IsVisible = false;
+            }
+            catch (Exception ex)
+            {
+                activityIndicator.IsRunning = false;
+                popup.IsVisible = false;
+            }
+        }
+        private async void Cart_Clicked(object sender, EventArgs e)
+        {
+            // isTap stops repeated taps from pushing the page more than once while navigation is
+            // in progress.
+            if (isTap)
+                return;
+            isTap = true;
+            await Navigation.PushAsync(new Cart(), false);
+            isTap = false;
+        }
+        private async void Back_Tapped(object sender, EventArgs e)
+        {
+            if (isTap)
+                return;
+            isTap = true;
+            await Navigation.PopAsync();
+            isTap = false;
+        }
+        private async void OnCall_Tapped(object sender, EventArgs e)
+        {
+            if (!string.IsNullOrWhiteSpace(callno))
+            {
+
+
+                // CALLNO may hold several comma-separated numbers, and each becomes an option in
+                // the sheet.
+                string[] cmpno = callno.Split(new char[] { ',' });
+                string action = await DisplayActionSheet("Call", "Cancel", null, cmpno);
+                // A blank result means no number was picked, so nothing is dialed.
+                if (!string.IsNullOrWhiteSpace(action))
+                {
+                    try
+                    {
+                        PhoneDialer.Open(action);
+                    }
+                    catch (ArgumentNullException anEx)
+                    {
+                        // Number was null or white space
+                    }
+                    catch (FeatureNotSupportedException ex)
+                    {
+                        // Phone Dialer is not supported on this device.
+                    }
+                    catch (Exception ex)
+                    {
+                        // Other error has occurred.
+                    }
+                }
+            }
+        }
+        private async void OnEmail_Tapped(object sender, EventArgs e)
+        {
+            try
+            {
+                // Uses the label text, which stays empty until GetData has filled it.
+                var message = new EmailMessage
+                {
+                    To = new List<string>() { email.Text },
+                };
+                await Email.ComposeAsync(message);
+            }
+            catch (Exception ex)
+            {
+            }
+        }
+        private void Home_Clicked(object sender, EventArgs e)
+        {
+            if (isTap)
+                return;
+            isTap = true;
+            // Replacing MainPage discards the whole navigation stack. The call is synchronous, so
+            // the flag is cleared right away.
+            Application.Current.MainPage = new AppShell();
+            isTap = false;
+        }
+        private async void OnPayment(object sender, EventArgs e)
+        {
+            try
+            {
+                byte idx = 0;
+                // Assumes the tap recognizer is the first gesture recognizer on the tapped
+                // StackLayout.
+                var k = ((sender as StackLayout).GestureRecognizers[0] as TapGestureRecognizer);
+                byte.TryParse(k.CommandParameter.ToString(), out idx);
+                // The index comes from the XAML CommandParameter, "0" for the first link and "1"
+                // for the second. If parsing fails, idx stays 0.
+                string url = paymentlink[idx];
+                var op = new BrowserLaunchOptions();
+                op.LaunchMode = BrowserLaunchMode.SystemPreferred;
+                op.TitleMode = BrowserTitleMode.Show;
+                op.PreferredToolbarColor = Color.AliceBlue;
+                op.PreferredControlColor = Color.Violet;
+                await Browser.OpenAsync(url, op);
+            }
+            catch (Exception ex)
+            {
+            }
+        }
+        async void OnWhatsapp_Tapped(object sender, EventArgs e)
+        {
+            try
+            {
+                HttpClient client = new HttpClient();
+                string str = await client.GetStringAsync("https://shop-api.example/GetDetails.aspx?type=N");
+                var obj = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(str);
+                // The number is fetched again on every tap instead of reusing GetData. "91" is
+                // prepended, so SMSNO must not already carry it.
+                await Launcher.OpenAsync(new Uri("whatsapp://send?phone=91" + obj[0]["SMSNO"].ToString()));
+
+            }
+            catch (Exception ex)
+            {
+            }
+
+        }
+    }
+}
