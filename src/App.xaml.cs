@@ -8,13 +8,12 @@ using Plugin.DeviceInfo;
 
 namespace ObmeDor
 {
-    [XamlFilePath("App.xaml")]
     public partial class App : Application
     {
         public static string pDeviceId = "";
         public static string pTitle = "Corner Store";
         public static string pAppName = "Corner Store";
-        public const string pUrl = "https://shopapi.example/";
+        public static string pUrl = "https://shopapi.example/";
         public static string pRegid = "";
         public static string pApnsid = "";
         public static int pAndroid_Version = 8;

@@ -51,7 +51,7 @@ namespace ObmeDor.Views
                 fcart.IsVisible = false;
                 HttpClient client = new HttpClient();
                 var CartFotmVar = "unid=" + App.pDeviceId;
-                var response = await client.GetStringAsync("https://shop.example/" + "getCart.aspx?" + CartFotmVar);
+                var response = await client.GetStringAsync(App.pUrl + "getCart.aspx?" + CartFotmVar);
                 var tempOrderCou = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response);
                 // A reply such as [{"CNT":"3"}] shows "3". An empty list or a non-numeric value
                 // throws, and the badge stays hidden.
@@ -73,7 +73,7 @@ namespace ObmeDor.Views
             try
             {
                 HttpClient client = new HttpClient();
-                var response = await client.GetStringAsync("https://shop.example/" + (cType == "A" ? "AboutUs.aspx?" : "TC.aspx?"));
+                var response = await client.GetStringAsync(App.pUrl + (cType == "A" ? "AboutUs.aspx?" : "TC.aspx?"));
                 var temp = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response);
                 // The server's SUBJECT replaces the title set in the constructor.
                 title1.Text = temp[0]["SUBJECT"].ToString();

@@ -1,15 +1,12 @@
-using ObmeDor.Model;
 using ObmeDor.Services;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 namespace ObmeDor.Views
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class BookDetail : ContentPage
     {
         private Label title1;
@@ -22,13 +19,6 @@ namespace ObmeDor.Views
         private Frame nocart;
         private ContentView popup;
         private ActivityIndicator activityIndicator;
-
-        public BookDetail()
-        {
-
-            InitializeComponent();
-            Shell.SetTabBarIsVisible(this, false);
-        }
 
         private void InitializeComponent()
         {
@@ -233,84 +223,9 @@ namespace ObmeDor.Views
             Content = pageLayout;
         }
 
-        protected async override void OnAppearing()
-        {
-            base.OnAppearing();
-            lstBook.ItemsSource = GlobalClass.Sharable.GetBookIdentitys();
-            // async void inside Task.Run returns at the first await, so this await does not wait
-            // for the order call to finish; the overlay, not this line, covers the load.
-            await Task.Run(() => CartDetailsCall());
-        }
-
         private void Back(object sender, EventArgs e)
         {
             Shell.Current.Navigation.PopAsync();
-        }
-        /// <summary>
-        /// Runs on a worker thread via Task.Run, so every control update is marshalled with
-        /// Device.BeginInvokeOnMainThread; touching labels or the overlay directly here would fail
-        /// off the UI thread.
-        /// </summary>
-        async void CartDetailsCall()
-        {
-            Device.BeginInvokeOnMainThread(() => { activityIndicator.IsRunning = true; popup.IsVisible = true; });
-
-            try
-            {
-                using (GlobalClient client = new GlobalClient())
-                {
-                    var tblItemdetails = await client.GetAsync("sp_ListOrder?Customerid=" + GlobalClass.Sharable.CustomerId +
-                        "&OrderID=" + GlobalClass.Sharable.Orderid+"&Functionid="+82331);
-                    if (tblItemdetails != null)
-                    {
-                        List<tblCartModel> tblCart = tblItemdetails.tblCarts;
-                        if (tblCart != null && tblCart.Count != 0)
-                        {
-                            // Total is the sum of rate times quantity over all cart rows, e.g. 2 ×
-                            // 150 + 1 × 75 = 375, shown as "Total : 375.00".
-                            decimal stotal = 0;
-                            for (int j = 0; j < tblCart.Count; j++)
-                            {
-                                stotal = stotal + (tblCart[j].itemrate * tblCart[j].itemqty);
-                            }
-                            Device.BeginInvokeOnMainThread(() => { 
-                                // Date, office and district come from the first row only, so rows
-                                // are assumed to share one order header.
-                                username.Text = $@"Ordered on {tblCart[0].OrderDateTime.ToShortDateString()}";
-                                deladdr.Text = $@"Delievery Office : {tblCart[0].Address} {Environment.NewLine} District {tblCart[0].Districtname}";
-                                billdate.Text = $@"Total : {stotal}.00";
-                            });
-                            
-                            Device.BeginInvokeOnMainThread(() => { nocart.IsVisible = false; });
-                        }
-                        else
-                        {
-                            Device.BeginInvokeOnMainThread(() => { nocart.IsVisible = true; });
-                            // An empty or missing cart list resets the shared cart count to "0" as
-                            // well as showing the notice.
-                            GlobalClass.Sharable.CartCount = "0";
-                        }
-                    }
-                }
-            }
-            catch (Exception)
-            {
-                Device.BeginInvokeOnMainThread(async () => await Navigation.PushModalAsync(new ObmeDor.Services.Dailog.DailogPage(GlobalClass.Sharable.GlobalMsg(0), "Okay")));
-            }
-
-            // Reached after both success and the caught failure, so the overlay is always hidden
-            // once the call ends.
-            Device.BeginInvokeOnMainThread(() => { activityIndicator.IsRunning = false; popup.IsVisible = false; });
-        }
-
-        private void Cart_Clicked(object sender, EventArgs e)
-        {
-            Shell.Current.GoToAsync("///Cart");
-        }
-
-        private void Home_Clicked(object sender, EventArgs e)
-        {
-            Shell.Current.GoToAsync("///Home");
         }
     }
 

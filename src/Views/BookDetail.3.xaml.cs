@@ -4,8 +4,11 @@ namespace ObmeDor.Views
 {
 	public partial class BookDetail : ContentPage
 	{
-		private sealed partial class k
+		private sealed partial class BookItemTemplate
 		{
+			internal BookDetail root;
+			internal object[] parentValues;
+
 			/// <summary>
 			/// Builds one list row as a ViewCell whose bindings resolve against the item's fields
 			/// (SER_NO, IMAGENAME, PRD_NAME, PRD_CODE, QTY, AMOUNT, STATUS, REMARKS, PRDSTATUS).

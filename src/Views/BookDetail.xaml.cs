@@ -69,7 +69,7 @@ namespace ObmeDor.Views
                 HttpClient httpClient = new HttpClient();
                 string httpea = "unid=" + App.pDeviceId;
 
-                var response1 = await httpClient.GetStringAsync("https://orders.example/getCart.aspx?" + httpea);
+                var response1 = await httpClient.GetStringAsync(App.pUrl + "getCart.aspx?" + httpea);
                 var dymFood2 = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response1);
 
                 int gcart = short.Parse(dymFood2[0]["CNT"].ToString());
@@ -98,7 +98,7 @@ namespace ObmeDor.Views
                 httpea1 += "&option=" + "details";
                 httpea1 += "&cnd=" + cOrd.ToString();
 
-                var i1 = await httpClient1.GetStringAsync("https://orders.example/getBooking.aspx?" + httpea1);
+                var i1 = await httpClient1.GetStringAsync(App.pUrl + "getBooking.aspx?" + httpea1);
                 var dymFood1 = JsonConvert.DeserializeObject<List<OrderDet>>(i1);
                 lstBook.ItemsSource = dymFood1;
 

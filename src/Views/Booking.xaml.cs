@@ -56,7 +56,7 @@ namespace ObmeDor.Views
                 var client = new HttpClient();
                 var searchForHttpUrl = "?";
                 searchForHttpUrl += "unid=" + App.pDeviceId;
-                var response = await client.GetStringAsync("https://orders.example/getCart.aspx" + searchForHttpUrl);
+                var response = await client.GetStringAsync(App.pUrl + "getCart.aspx" + searchForHttpUrl);
                 var objs = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response);
                 var cartCount = Int16.Parse(objs[0]["CNT"].ToString());
                 cart.Text = cartCount.ToString();
@@ -84,7 +84,7 @@ namespace ObmeDor.Views
                 searchForHttpUrl = searchForHttpUrl + "&type=O";
                 searchForHttpUrl = searchForHttpUrl + "&option=summary";
                 searchForHttpUrl = searchForHttpUrl + "&cnd=";
-                var httpUrl = "https://orders.example/getBooking.aspx" + searchForHttpUrl;
+                var httpUrl = App.pUrl + "getBooking.aspx" + searchForHttpUrl;
                 var response = await client.GetStringAsync(httpUrl);
 
                 var _OrderDet = JsonConvert.DeserializeObject<List<OrderDet>>(response);

@@ -1,6 +1,11 @@
 using System;
+using System.Collections.Generic;
+using System.Net.Http;
 using FFImageLoading.Cache;
 using FFImageLoading.Forms;
+using Newtonsoft.Json;
+using ObmeDor.Models;
+using ObmeDor.Services;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
@@ -9,6 +14,155 @@ namespace ObmeDor.Views
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class Cart : ContentPage
     {
+        bool isTap;
+        /// <summary>
+        /// The cart line that the edit overlay changes.
+        /// </summary>
+        CartDet cItem;
+
+        public Cart()
+        {
+            InitializeComponent();
+            lstCart.ItemTemplate = new DataTemplate(new CartItemTemplate { root = this }.LoadDataTemplate);
+        }
+
+        protected override void OnAppearing()
+        {
+            GetCartDet();
+            base.OnAppearing();
+        }
+
+        async void GetCartDet()
+        {
+            popup.IsVisible = true;
+            activityIndicator.IsRunning = true;
+            try
+            {
+                HttpClient client = new HttpClient();
+                var json = await client.GetStringAsync(App.pUrl + "getCartDet.aspx?unid=" + App.pDeviceId);
+                var items = JsonConvert.DeserializeObject<List<CartDet>>(json);
+                lstCart.ItemsSource = items;
+                lstCart.IsVisible = btnOrder.IsVisible = items.Count != 0;
+                nocart.IsVisible = items.Count == 0;
+            }
+            catch (Exception)
+            {
+            }
+            popup.IsVisible = false;
+            activityIndicator.IsRunning = false;
+        }
+
+        void OnMore(object sender, EventArgs e)
+        {
+            cItem = (CartDet)((Button)sender).CommandParameter;
+            ename.Text = cItem.PRD_NAME;
+            eqty.Text = cItem.QTY.ToString();
+            eremarks.Text = cItem.REMARKS;
+            edit.IsVisible = true;
+        }
+
+        /// <summary>
+        /// The quantity is checked as on the product detail's booking form, then the line is
+        /// saved with edit=1.
+        /// </summary>
+        async void Save_Clicked(object sender, EventArgs e)
+        {
+            if (string.IsNullOrWhiteSpace(eqty.Text))
+            {
+                await DisplayAlert(App.pTitle, "Please enter Quantity.", "Ok");
+                return;
+            }
+            int.TryParse(eqty.Text, out int iQty);
+            if (iQty < cItem.MOQ)
+                DependencyService.Get<IMessage>().ShortAlert("Minimum order quantity for this product is " + cItem.MOQ + ". Please add more quantity");
+            else if (cItem.MOQ != 0 && iQty % cItem.MOQ != 0)
+                DependencyService.Get<IMessage>().ShortAlert("Enter Quantity in Multiple of " + cItem.MOQ);
+            else
+            {
+                try
+                {
+                    var strRequest = "unid=" + App.pDeviceId;
+                    strRequest += "&prd_name=" + Uri.EscapeDataString(cItem.PRD_NAME ?? "");
+                    strRequest += "&remarks=" + Uri.EscapeDataString(eremarks.Text ?? "");
+                    strRequest += "&quantity=" + eqty.Text;
+                    strRequest += "&rate=" + cItem.RATE;
+                    strRequest += "&prd_code=" + cItem.PRD_CODE;
+                    strRequest += "&prd_unit=" + cItem.PRD_UNIT;
+                    strRequest += "&edit=1";
+                    var json = await new HttpClient().GetStringAsync(App.pUrl + "SaveCart.aspx?" + strRequest);
+                    var result = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(json);
+                    DependencyService.Get<IMessage>().ShortAlert(result[0]["result"].ToString() == "1" ? "Cart Updated Successfully!" : "Update Failed. Please try again.");
+                }
+                catch (Exception)
+                {
+                }
+                edit.IsVisible = false;
+                GetCartDet();
+            }
+        }
+
+        void Close_Clicked(object sender, EventArgs e)
+        {
+            edit.IsVisible = false;
+        }
+
+        async void OnRemove(object sender, EventArgs e)
+        {
+            var item = (CartDet)((Button)sender).CommandParameter;
+            if (!await DisplayAlert(App.pTitle, "Do you want to remove " + item.PRD_NAME + " from the cart?", "Yes", "No"))
+                return;
+            try
+            {
+                await new HttpClient().GetStringAsync(App.pUrl + "DeleteCart.aspx?unid=" + App.pDeviceId + "&prd_code=" + item.PRD_CODE);
+            }
+            catch (Exception)
+            {
+            }
+            GetCartDet();
+        }
+
+        /// <summary>
+        /// Result 3 (a guest, or no delivery address) sends the user through the profile with OTP
+        /// first; once verified, the order is placed again.
+        /// </summary>
+        async void PlaceOrder_Clicked(object sender, EventArgs e)
+        {
+            if (isTap) return;
+            isTap = true;
+            try
+            {
+                var json = await new HttpClient().GetStringAsync(App.pUrl + "PlaceOrder.aspx?unid=" + App.pDeviceId);
+                var result = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(json);
+                switch (byte.Parse(result[0]["result"].ToString()))
+                {
+                    case 1:
+                        DependencyService.Get<IMessage>().ShortAlert(result[0]["message"].ToString());
+                        await Navigation.PopAsync();
+                        break;
+                    case 3:
+                        var profile = new ChangeProfile(true);
+                        profile.UserVerify += (s, verified) => { if (verified) PlaceOrder_Clicked(sender, e); };
+                        await Navigation.PushAsync(profile);
+                        break;
+                    default:
+                        DependencyService.Get<IMessage>().ShortAlert(result[0]["message"].ToString());
+                        break;
+                }
+            }
+            catch (Exception)
+            {
+            }
+            isTap = false;
+        }
+
+        void Home_Clicked(object sender, EventArgs e)
+        {
+            if (isTap) return;
+            isTap = true;
+            Application.Current.MainPage = new AppShell();
+            isTap = false;
+        }
+
         /// <summary>
         /// Builds one cart row per item; LoadDataTemplate is the factory for the list's
         /// DataTemplate, so every view here is created fresh for each row and binds to that row's

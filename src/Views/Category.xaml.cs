@@ -14,6 +14,7 @@ namespace ObmeDor.Views
     {
         private bool isTap = false;
         private IList<Tables> _category;
+        private List<TablesGrp> _groups;
         private int cCode = 0;
         public Category()
         {
@@ -66,7 +67,7 @@ namespace ObmeDor.Views
                 fcart.IsVisible = false;
                 HttpClient httpClient = new HttpClient();
                 string slink = "unid=" + App.pDeviceId;
-                var cars = await httpClient.GetStringAsync("https://shop-service.example/getCart.aspx?" + slink);
+                var cars = await httpClient.GetStringAsync(App.pUrl + "getCart.aspx?" + slink);
                 var cnt = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(cars);
                 // Only the first row's CNT is read; an empty array throws here and the badge stays
                 // hidden.
@@ -93,7 +94,7 @@ namespace ObmeDor.Views
                 string slink = "unid=" + App.pDeviceId;
                 slink += "&ntype=I";
                 slink += "&mcatg=" + cCode.ToString();
-                var categ = await httpClient.GetStringAsync("https://shop-service.example/getCategory.aspx?" + slink);
+                var categ = await httpClient.GetStringAsync(App.pUrl + "getCategory.aspx?" + slink);
                 var response = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Tables>>(categ);
                 // _category keeps a flat copy of every shown item so SearchText can filter without
                 // the groups.
@@ -128,6 +129,7 @@ namespace ObmeDor.Views
                     }
                     lstcategory.Add(tg);
                 }
+                _groups = lstcategory;
                 lstCatg.ItemsSource = lstcategory;
             }
             catch (Exception ex)
@@ -153,10 +155,10 @@ namespace ObmeDor.Views
                 else
                     fs = _category.ToList();
 
-                // The result is a flat list while the ListView has grouping on; _category is null
-                // until GetCategory has finished, and the exception that raises is shown in the
-                // alert.
-                lstCatg.ItemsSource = fs.ToList();
+                // The groups are rebuilt from the matching categories, as the ListView has
+                // grouping on, and a group left empty is dropped; _category is null until
+                // GetCategory has finished, and the exception that raises is shown in the alert.
+                lstCatg.ItemsSource = _groups.Select(g => { var t = new TablesGrp { Heading = g.Heading }; t.AddRange(g.Where(fs.Contains)); return t; }).Where(t => t.Count != 0).ToList();
             }
             catch (Exception ex)
             {

@@ -64,7 +64,7 @@ namespace ObmeDor.Views
                 HttpClient webService = new HttpClient();
                 string _params = "unid=" + App.pDeviceId;
 
-                List<Dictionary<string, object>> response = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(await webService.GetStringAsync("https://shop.example/getCart.aspx?" + _params));
+                List<Dictionary<string, object>> response = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(await webService.GetStringAsync(App.pUrl + "getCart.aspx?" + _params));
 
                 // The count must parse as a short. An empty or malformed reply lands in the catch,
                 // which leaves the badge hidden.
@@ -87,7 +87,7 @@ namespace ObmeDor.Views
                 HttpClient webService = new HttpClient();
                 string _params = "unid=" + App.pDeviceId;
                 List<Dictionary<string, object>> response = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>
-                    (await webService.GetStringAsync("https://shop.example/getuser.aspx?" + _params));
+                    (await webService.GetStringAsync(App.pUrl + "getuser.aspx?" + _params));
                 // A stored number that is blank, or exactly " 9999999999" with its leading space,
                 // leaves verify false, so the first save must go through SMS confirmation.
                 verify = true;
@@ -255,7 +255,7 @@ System.Text.RegularExpressions.RegexOptions.IgnoreCase, TimeSpan.FromMillisecond
                 string _params = "unid=" + App.pDeviceId;
                 _params += "&mobverify=1";
                 _params += "&mobno=" + mobno.Text;
-                string jsonString = await _client.GetStringAsync("https://shop.example/ResendOtp.aspx?" + _params);
+                string jsonString = await _client.GetStringAsync(App.pUrl + "ResendOtp.aspx?" + _params);
                 List<Dictionary<string, object>> response = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(jsonString);
                 activityIndicator.IsRunning = false;
                 // Only a result of 1 opens the OTP panel. Parse or network failures are swallowed
@@ -321,7 +321,7 @@ System.Text.RegularExpressions.RegexOptions.IgnoreCase, TimeSpan.FromMillisecond
             string _params = "unid=" + App.pDeviceId;
             _params += "&otp=" + otp.Text;
             _params += "&mobverify=1";
-            string jsonString = await _client.GetStringAsync("https://shop.example/chkOtp.aspx?" + _params);
+            string jsonString = await _client.GetStringAsync(App.pUrl + "chkOtp.aspx?" + _params);
             List<Dictionary<string, object>> response = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(jsonString);
             // A result of 1 saves and closes, 2 means expired, and 0 means wrong code. Any other
             // value only re-enables the button.
@@ -347,7 +347,7 @@ System.Text.RegularExpressions.RegexOptions.IgnoreCase, TimeSpan.FromMillisecond
         {
             (sender as Button).IsEnabled = false;
             string _params = "unid=" + App.pDeviceId;
-            string jsonString = await _client.GetStringAsync("https://shop.example//ResendOtp.aspx?" + _params);
+            string jsonString = await _client.GetStringAsync(App.pUrl + "/ResendOtp.aspx?" + _params);
             List<Dictionary<string, object>> response = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(jsonString);
 
             // A result of 2 reopens the OTP panel without a new code or a new countdown.
@@ -396,7 +396,7 @@ System.Text.RegularExpressions.RegexOptions.IgnoreCase, TimeSpan.FromMillisecond
                 _params += "&par_add3=" + HttpUtility.UrlEncode(par_add3.Text.Replace(Environment.NewLine, " "));
                 _params += "&city=" + HttpUtility.UrlEncode(city.Text);
                 _params += "&pin=" + pin.Text;
-                string jsonString = await webService.GetStringAsync("https://shop.example/UpdateUser.aspx?" + _params);
+                string jsonString = await webService.GetStringAsync(App.pUrl + "UpdateUser.aspx?" + _params);
                 activityIndicator.IsRunning = false;
                 List<Dictionary<string, object>> response = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(jsonString);
                 if (response[0]["result"].ToString() == "1")

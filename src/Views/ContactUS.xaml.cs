@@ -38,7 +38,7 @@ namespace ObmeDor.Views
                 fcart.IsVisible = false;
                 HttpClient client = new HttpClient();
                 var varunid = $"unid=" + App.pDeviceId;
-                string str = await client.GetStringAsync("https://shop-api.example/getCart.aspx?" + varunid);
+                string str = await client.GetStringAsync(App.pUrl + "getCart.aspx?" + varunid);
                 var obj = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(str);
                 // A count outside the short range throws, and the badge stays hidden.
                 var tp = short.Parse(obj[0]["CNT"].ToString());
@@ -62,7 +62,7 @@ namespace ObmeDor.Views
             try
             {
                 HttpClient client = new HttpClient();
-                string str = await client.GetStringAsync("https://shop-api.example/getCDet.aspx?unid=" + App.pDeviceId);
+                string str = await client.GetStringAsync(App.pUrl + "getCDet.aspx?unid=" + App.pDeviceId);
                 var obj = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(str);
 
                 compname.Text = obj[0]["COMPNAME"].ToString();
@@ -221,7 +221,7 @@ namespace ObmeDor.Views
             try
             {
                 HttpClient client = new HttpClient();
-                string str = await client.GetStringAsync("https://shop-api.example/GetDetails.aspx?type=N");
+                string str = await client.GetStringAsync(App.pUrl + "GetDetails.aspx?type=N");
                 var obj = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(str);
                 // The number is fetched again on every tap instead of reusing GetData. "91" is
                 // prepended, so SMSNO must not already carry it.

@@ -32,7 +32,7 @@ namespace ObmeDor.Views
                 // Hidden first so a failed request never leaves a stale count showing.
                 fcart.IsVisible = false;
                 HttpClient client = new HttpClient();
-                var uri = "https://shop-backend.example/getCart.aspx?" + "unid=" + App.pDeviceId;
+                var uri = App.pUrl + "getCart.aspx?" + "unid=" + App.pDeviceId;
                 var get_list = await client.GetStringAsync(uri);
                 var _Results = JsonConvert.DeserializeObject<System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>>>(get_list);
                 // Only the first row's CNT is read; an empty list or a non-numeric value throws
@@ -68,7 +68,7 @@ namespace ObmeDor.Views
             try
             {
                 HttpClient client = new HttpClient();
-                var uri = "https://shop-backend.example/getMainCatg.aspx?" + "unid=" + App.pDeviceId;
+                var uri = App.pUrl + "getMainCatg.aspx?" + "unid=" + App.pDeviceId;
                 var get_list = await client.GetStringAsync(uri);
                 var _Results = JsonConvert.DeserializeObject<System.Collections.Generic.List<Tables>>(get_list);
                 _category = new ObservableCollection<Tables>(_Results);

@@ -47,7 +47,7 @@ namespace ObmeDor.Views
                 fcart.IsVisible = false;
                 HttpClient client = new HttpClient();
                 string url = "unid=" + App.pDeviceId;
-                string result = await client.GetStringAsync("https://stationery-shop.example/getCart.aspx?" + url);
+                string result = await client.GetStringAsync(App.pUrl + "getCart.aspx?" + url);
                 List<Dictionary<string, object>> dt = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(result);
                 // short.Parse throws for a non-numeric count or one outside -32768..32767, and the
                 // empty catch then leaves the badge hidden; an empty reply array throws on dt[0]
@@ -82,7 +82,8 @@ namespace ObmeDor.Views
                  new Tables { CCODE = 2, NAME = "My Cart" , PRD_IMAGE = "cart.png" },
                  new Tables { CCODE = 3, NAME = "Manage Profile" , PRD_IMAGE = "profile.png" },
                  new Tables { CCODE = 4, NAME = "Contact" , PRD_IMAGE = "contact.png" },
-                 new Tables { CCODE = 5, NAME = "Share this App" , PRD_IMAGE = "share.png" }
+                 new Tables { CCODE = 5, NAME = "Share this App" , PRD_IMAGE = "share.png" },
+                 new Tables { CCODE = 6, NAME = "Send Feedback" , PRD_IMAGE = "feedback.png" }
              };
             lstMenu.ItemsSource = item;
         }
@@ -114,7 +115,7 @@ namespace ObmeDor.Views
                     {
                         HttpClient client = new HttpClient();
                         string url = "unid=" + App.pDeviceId;
-                        string result = await client.GetStringAsync("https://stationery-shop.example/ShareMsg.aspx?" + url);
+                        string result = await client.GetStringAsync(App.pUrl + "ShareMsg.aspx?" + url);
                         List<Dictionary<string, object>> dt = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(result);
                         string text = dt[0]["SHAREMSG"].ToString();
                         // The service sends line breaks as the two characters backslash and n;
@@ -135,6 +136,9 @@ namespace ObmeDor.Views
                     {
 
                     }
+                    break;
+                case 6:
+                    sendfdbk.IsVisible = true;
                     break;
             }
             isTap = false;
@@ -182,7 +186,7 @@ namespace ObmeDor.Views
                     HttpClient client = new HttpClient();
                     string url = "unid=" + App.pDeviceId;
                     url += "&remarks=" + Uri.EscapeDataString(txtRemarks.Text);
-                    string result = await client.GetStringAsync("https://stationery-shop.example//SaveFeedback.aspx?" + url);
+                    string result = await client.GetStringAsync(App.pUrl + "/SaveFeedback.aspx?" + url);
                     List<Dictionary<string, object>> dt = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(result);
                     // byte.Parse throws for values outside 0..255 or non-numeric text, which the
                     // catch swallows with no alert; 1 means saved, 2 means a server failure, any
@@ -225,7 +229,7 @@ namespace ObmeDor.Views
             try
             {
                 HttpClient client = new HttpClient();
-                string result = await client.GetStringAsync("https://stationery-shop.example/Logout.aspx?unid=" + App.pDeviceId);
+                string result = await client.GetStringAsync(App.pUrl + "Logout.aspx?unid=" + App.pDeviceId);
                 List<Dictionary<string, object>> dt = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(result);
                 DependencyService.Get<IMessage>().ShortAlert(dt[0]["message"].ToString());
                 // The main page is replaced only after the logout reply parses; any failure leaves

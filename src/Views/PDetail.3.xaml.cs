@@ -1,13 +1,8 @@
 using PanCardView;
-using PanCardView.Controls;
 using FFImageLoading.Forms;
 using ObmeDor.Models;
-using ObmeDor.ViewModels;
-using ObmeDor.RestAPI;
 using Newtonsoft.Json;
 using Plugin.DeviceInfo;
-using ObmeDor.Constants;
-using ObmeDor.Helpers;
 using Xamarin.Forms;
 
 namespace ObmeDor.Views
@@ -16,6 +11,8 @@ namespace ObmeDor.Views
 	{
 		private sealed partial class cm
 		{
+			internal PDetail root;
+
 			/// <summary>
 			/// This builds the view for one product card, so it runs once per item and each card
 			/// gets its own controls and click subscriptions.

@@ -110,6 +110,8 @@ namespace ObmeDor.Views
         /// </summary>
         private void GetProduct(string search = "")
         {
+            cview.ItemTemplate = new DataTemplate(new cm { root = this }.LoadDataTemplate);
+            cview1.ItemTemplate = ProductImageTemplate;
             if (!string.IsNullOrWhiteSpace(search))
             {
                 try
@@ -292,7 +294,7 @@ namespace ObmeDor.Views
                 fcart.IsVisible = false;
                 var _client = new HttpClient();
                 var strRequest = "unid=" + App.pDeviceId;
-                var uriCart = new Uri("https://store-backend.example/getCart.aspx?" + strRequest);
+                var uriCart = new Uri(App.pUrl + "getCart.aspx?" + strRequest);
                 var response = await _client.GetStringAsync(uriCart);
                 var jResult = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response);
                 int s = System.Int16.Parse(jResult[0]["CNT"].ToString());
@@ -342,7 +344,7 @@ namespace ObmeDor.Views
                     var _client = new HttpClient();
                     var strRequest = "unid=" + App.pDeviceId;
                     strRequest = strRequest += "&prd_code=" + details.PRD_CODE;
-                    var uriAdPhone = new Uri("https://store-backend.example/chkProduct.aspx?" + strRequest);
+                    var uriAdPhone = new Uri(App.pUrl + "chkProduct.aspx?" + strRequest);
                     var response = await _client.GetStringAsync(uriAdPhone);
                     var jResult = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response);
                     var res = byte.Parse(jResult[0]["status"].ToString());
@@ -444,7 +446,7 @@ namespace ObmeDor.Views
                     strRequest += "&prd_code=" + prdcode.Text;
                     strRequest += "&prd_unit=" + prd_unit.Text;
 
-                    var uri = new Uri("https://store-backend.example//SaveCart.aspx?" + strRequest);
+                    var uri = new Uri(App.pUrl + "/SaveCart.aspx?" + strRequest);
                     var response = await _client.GetStringAsync(uri);
                     var jResult = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response);
                     var res = byte.Parse(jResult[0]["result"].ToString());

@@ -71,7 +71,7 @@ namespace ObmeDor.Views
                 fcart.IsVisible = false;
                 HttpClient webClient = new HttpClient();
                 String Url = "unid=" + App.pDeviceId;
-                var Cont = await webClient.GetStringAsync("https://shop-api.example/getCart.aspx?" + Url);
+                var Cont = await webClient.GetStringAsync(App.pUrl + "getCart.aspx?" + Url);
                 var vList = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(Cont);
                 // Reads the count from the first row's "CNT" field. Int16.Parse throws above
                 // 32767, on an empty list, or on a non-numeric value. The empty catch then leaves
@@ -116,7 +116,7 @@ namespace ObmeDor.Views
                 String Url = "unid=" + App.pDeviceId;
                 Url = Url + "&ntype=" + cType;
                 Url = Url + "&subcatg=" + cCode.ToString();
-                var content = await webClient.GetStringAsync("https://shop-api.example/getPrdList.aspx?" + Url);
+                var content = await webClient.GetStringAsync(App.pUrl + "getPrdList.aspx?" + Url);
                 var itemsList = JsonConvert.DeserializeObject<List<Models.ProductDet>>(content);
                 // _product keeps the full unfiltered list that the search filters against. The
                 // ListView gets itemsList, which holds the same objects. So the PIMG set below is

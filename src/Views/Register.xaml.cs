@@ -88,7 +88,7 @@ namespace ObmeDor.Views
                 strParam += "&city=" + Uri.EscapeDataString(city.Text ?? string.Empty);
                 strParam += "&pin=" + Uri.EscapeDataString(pin.Text ?? string.Empty);
                 strParam += "&skip=0";
-                var json = await _client.GetStringAsync("https://shop-backend.example/Register.aspx?" + strParam);
+                var json = await _client.GetStringAsync(App.pUrl + "Register.aspx?" + strParam);
                 // The typed name is stored before the reply is parsed, so it is saved even when
                 // the server does not accept the registration.
                 Application.Current.Properties[App.pAppName + "_username"] = username.Text;
@@ -222,7 +222,7 @@ namespace ObmeDor.Views
                 ((Button)sender).IsEnabled = false;
                 // The OTP text is sent unescaped. It comes from a six-character telephone keyboard
                 // field.
-                var json = await _client.GetStringAsync("https://shop-backend.example//chkOtp.aspx?unid=" + App.pDeviceId + "&otp=" + otp.Text);
+                var json = await _client.GetStringAsync(App.pUrl + "/chkOtp.aspx?unid=" + App.pDeviceId + "&otp=" + otp.Text);
                 List<Dictionary<string, object>> result =
                      JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(json);
                 // 1 means the code was accepted, 2 means it expired and 0 means it was wrong. Any
@@ -261,7 +261,7 @@ namespace ObmeDor.Views
         private async void Resend_Clicked(object sender, EventArgs e)
         {
             ((Button)sender).IsEnabled = false;
-            var json = await _client.GetStringAsync("https://shop-backend.example//ResendOtp.aspx?unid=" + App.pDeviceId);
+            var json = await _client.GetStringAsync(App.pUrl + "/ResendOtp.aspx?unid=" + App.pDeviceId);
             List<Dictionary<string, object>> response =
                  JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(json);
             // Unlike the other handlers, this one has no try/catch, so a network or parse error
@@ -296,7 +296,7 @@ namespace ObmeDor.Views
             {
                 try
                 {
-                    var json = await _client.GetStringAsync("https://shop-backend.example/ChkUid.aspx?unid=" + App.pDeviceId);
+                    var json = await _client.GetStringAsync(App.pUrl + "ChkUid.aspx?unid=" + App.pDeviceId);
                     List<Dictionary<string, object>> result =
                          JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(json);
                     Byte resCode = Byte.Parse(result[0]["result"].ToString());
@@ -327,7 +327,7 @@ namespace ObmeDor.Views
             {
                 try
                 {
-                    var json = await _client.GetStringAsync("https://shop-backend.example/DeleteRegister.aspx?unid=" + App.pDeviceId);
+                    var json = await _client.GetStringAsync(App.pUrl + "DeleteRegister.aspx?unid=" + App.pDeviceId);
                     List<Dictionary<string, object>> result =
                          JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(json);
                     Byte resCode = Byte.Parse(result[0]["result"].ToString());
@@ -374,7 +374,7 @@ namespace ObmeDor.Views
             strParam += "&skip=1";
             try
             {
-                var json = await _client.GetStringAsync("https://shop-backend.example/Register.aspx?" + strParam);
+                var json = await _client.GetStringAsync(App.pUrl + "Register.aspx?" + strParam);
                 activityIndicator.IsRunning = false;
                 List<Dictionary<string, object>> result =
                      JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(json);
