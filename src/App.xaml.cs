@@ -40,6 +40,8 @@ namespace ObmeDor
         public App()
         {
             InitializeComponent();
+            // The fonts are OnPlatform resources, while the views built in code cast them to string.
+            foreach (var key in new[] { "BoldFont", "NormalFont" }) Resources[key] = (string)(OnPlatform<string>)Resources[key];
 
             pDeviceId = CrossDeviceInfo.Current.Id;
             Xamarin.Forms.Application.Current.UserAppTheme = OSAppTheme.Light;

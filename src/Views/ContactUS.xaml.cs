@@ -146,8 +146,8 @@ namespace ObmeDor.Views
                 // the sheet.
                 string[] cmpno = callno.Split(new char[] { ',' });
                 string action = await DisplayActionSheet("Call", "Cancel", null, cmpno);
-                // A blank result means no number was picked, so nothing is dialed.
-                if (!string.IsNullOrWhiteSpace(action))
+                // A blank result or Cancel means no number was picked, so nothing is dialed.
+                if (!string.IsNullOrWhiteSpace(action) && action != "Cancel")
                 {
                     try
                     {
