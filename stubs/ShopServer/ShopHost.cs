@@ -1,4 +1,4 @@
-// Stand-in for the shop's web server (the .aspx API of shared/api.md): the web host, used both by
+// Stand-in for the shop's web server (the .aspx pages under App.pUrl): the web host, used both by
 // Program.cs and, in-process, by the tests.
 namespace ShopServer;
 

@@ -1,4 +1,4 @@
-// Stand-in for the shop's web server (the .aspx API of shared/api.md): the data file, the state
+// Stand-in for the shop's web server (the .aspx pages under App.pUrl): the data file, the state
 // kept per device and every page's answer.
 using System.Globalization;
 using System.Security.Cryptography;
