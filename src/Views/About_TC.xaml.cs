@@ -79,7 +79,7 @@ namespace ObmeDor.Views
                 title1.Text = temp[0]["SUBJECT"].ToString();
                 detail.Text = temp[0]["MSG"].ToString();
             }
-            catch (Exception ex) { }
+            catch (Exception ex) { await DisplayAlert(App.pTitle, ex.Message, "Ok"); }
         }
         async void Cart_Clicked(System.Object sender, System.EventArgs e)
         {

@@ -110,11 +110,11 @@ namespace ObmeDor.Views
                     username.Text = oItem.USERNAME;
                     billdate.Text = oItem.BILLDATE;
                     // The address arrives with <br/> breaks. A null PAR_ADD1 throws, and the catch
-                    // leaves the address blank.
+                    // shows the error with the address left blank.
                     deladdr.Text = "Delivery Address : " + oItem.PAR_ADD1.Replace("<br/>", Environment.NewLine);
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex) { await DisplayAlert(App.pTitle, ex.Message, "Ok"); }
 
             // Placed after the try/catch so the loading popup closes whether the fetch succeeds or
             // fails.

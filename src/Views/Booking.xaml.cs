@@ -101,8 +101,9 @@ namespace ObmeDor.Views
                     nocart.IsVisible = true;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                await DisplayAlert(App.pTitle, ex.Message, "Ok");
             }
 
             // Runs after the try/catch, so the spinner is cleared on success, on an empty list and

@@ -108,7 +108,8 @@ namespace ObmeDor.Views
                 {
                     TablesGrp tg = new TablesGrp();
                     // The heading is taken from the ORD 0 row of the same FAVORDER; if the group
-                    // has items but no such row, ElementAt throws and the whole list stays empty.
+                    // has items but no such row, ElementAt throws, the whole list stays empty and
+                    // the error is shown.
                     tg.Heading = response.Where(c => c.ORD == 0 && c.FAVORDER == 1).ElementAt(0).CATEGORY;
                     foreach (Tables i1 in fo)
                     {
@@ -134,7 +135,7 @@ namespace ObmeDor.Views
             }
             catch (Exception ex)
             {
-
+                await DisplayAlert(App.pTitle, ex.Message, "Ok");
             }
             // Runs on success and on failure alike, so the loading overlay never stays up after
             // the request ends.

@@ -236,12 +236,12 @@ System.Text.RegularExpressions.RegexOptions.IgnoreCase, TimeSpan.FromMillisecond
             }
             if (!ok)
             {
-                // A verified number saves and leaves at once. Otherwise an SMS code is requested
-                // first, and saving waits for it.
+                // A verified number saves and leaves once it is saved. Otherwise an SMS code is
+                // requested first, and saving waits for it.
                 if (verify)
                 {
                     ok = await OnSaveUser();
-                    await Navigation.PopAsync();
+                    if (ok) await Navigation.PopAsync();
                 }
                 else
                     VerifyMobile();
@@ -258,8 +258,8 @@ System.Text.RegularExpressions.RegexOptions.IgnoreCase, TimeSpan.FromMillisecond
                 string jsonString = await _client.GetStringAsync(App.pUrl + "ResendOtp.aspx?" + _params);
                 List<Dictionary<string, object>> response = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(jsonString);
                 activityIndicator.IsRunning = false;
-                // Only a result of 1 opens the OTP panel. Parse or network failures are swallowed
-                // and leave the form as it is.
+                // Only a result of 1 opens the OTP panel. Parse or network failures leave the form
+                // as it is, with the same alert as a refused request.
                 byte op = byte.Parse(response[0]["result"].ToString());
                 if (op == 1)
                 {
@@ -271,6 +271,7 @@ System.Text.RegularExpressions.RegexOptions.IgnoreCase, TimeSpan.FromMillisecond
             }
             catch (Exception)
             {
+                await DisplayAlert(App.pTitle, "Some Issue. OTP not sent. Try again later!", "Ok");
             }
         }
 
@@ -318,27 +319,36 @@ System.Text.RegularExpressions.RegexOptions.IgnoreCase, TimeSpan.FromMillisecond
         async void ChkOTP_Clicked(object sender, EventArgs e)
         {
             (sender as Button).IsEnabled = false;
-            string _params = "unid=" + App.pDeviceId;
-            _params += "&otp=" + otp.Text;
-            _params += "&mobverify=1";
-            string jsonString = await _client.GetStringAsync(App.pUrl + "chkOtp.aspx?" + _params);
-            List<Dictionary<string, object>> response = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(jsonString);
-            // A result of 1 saves and closes, 2 means expired, and 0 means wrong code. Any other
-            // value only re-enables the button.
-            byte otpstatus = byte.Parse(response[0]["result"].ToString());
-            if (otpstatus == 1)
+            try
             {
-                await OnSaveUser();
-                if(cRegister)UserVerify?.Invoke(this, true);
-                await Navigation.PopAsync();
+                string _params = "unid=" + App.pDeviceId;
+                _params += "&otp=" + otp.Text;
+                _params += "&mobverify=1";
+                string jsonString = await _client.GetStringAsync(App.pUrl + "chkOtp.aspx?" + _params);
+                List<Dictionary<string, object>> response = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(jsonString);
+                // A result of 1 saves and closes once the save succeeds, 2 means expired, and 0
+                // means wrong code. Any other value only re-enables the button.
+                byte otpstatus = byte.Parse(response[0]["result"].ToString());
+                if (otpstatus == 1)
+                {
+                    if (await OnSaveUser())
+                    {
+                        if(cRegister)UserVerify?.Invoke(this, true);
+                        await Navigation.PopAsync();
+                    }
+                }
+                else if (otpstatus == 2 || otpstatus == 0)
+                {
+                    if (otpstatus == 2)
+                        await DisplayAlert(App.pTitle, "OTP Expired.Please click on Resend for New OTP.", "Ok");
+                    else
+                        await DisplayAlert(App.pTitle, "Invalid OTP.", "Ok");
+                    otp.Focus();
+                }
             }
-            else if (otpstatus == 2 || otpstatus == 0)
+            catch (Exception)
             {
-                if (otpstatus == 2)
-                    await DisplayAlert(App.pTitle, "OTP Expired.Please click on Resend for New OTP.", "Ok");
-                else
-                    await DisplayAlert(App.pTitle, "Invalid OTP.", "Ok");
-                otp.Focus();
+                await DisplayAlert(App.pTitle, "Please try again later", "Ok");
             }
             (sender as Button).IsEnabled = true;
         }
@@ -346,22 +356,29 @@ System.Text.RegularExpressions.RegexOptions.IgnoreCase, TimeSpan.FromMillisecond
         async void Resend_Clicked(object sender, EventArgs e)
         {
             (sender as Button).IsEnabled = false;
-            string _params = "unid=" + App.pDeviceId;
-            string jsonString = await _client.GetStringAsync(App.pUrl + "/ResendOtp.aspx?" + _params);
-            List<Dictionary<string, object>> response = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(jsonString);
+            try
+            {
+                string _params = "unid=" + App.pDeviceId;
+                string jsonString = await _client.GetStringAsync(App.pUrl + "/ResendOtp.aspx?" + _params);
+                List<Dictionary<string, object>> response = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(jsonString);
 
-            // A result of 2 reopens the OTP panel without a new code or a new countdown.
-            byte rstatus = byte.Parse(response[0]["result"].ToString());
-            if (rstatus == 1)
-            {
-                await DisplayAlert(App.pTitle, "OTP Sent.", "Ok");
-                OtpOption(response[0]["otptext"].ToString(), short.Parse(response[0]["otpexpiry"].ToString()));
+                // A result of 2 reopens the OTP panel without a new code or a new countdown.
+                byte rstatus = byte.Parse(response[0]["result"].ToString());
+                if (rstatus == 1)
+                {
+                    await DisplayAlert(App.pTitle, "OTP Sent.", "Ok");
+                    OtpOption(response[0]["otptext"].ToString(), short.Parse(response[0]["otpexpiry"].ToString()));
+                }
+                else if (rstatus == 2)
+                {
+                    main.IsVisible = false;
+                    otpChk.IsVisible = true;
+                    otp.Focus();
+                }
             }
-            else if (rstatus == 2)
+            catch (Exception)
             {
-                main.IsVisible = false;
-                otpChk.IsVisible = true;
-                otp.Focus();
+                await DisplayAlert(App.pTitle, "Some Issue. OTP not sent. Try again later!", "Ok");
             }
             (sender as Button).IsEnabled = true;
         }
@@ -376,10 +393,12 @@ System.Text.RegularExpressions.RegexOptions.IgnoreCase, TimeSpan.FromMillisecond
 
 
         /// <summary>
-        /// Shows the spinner and sends every field as query parameters in a single GET.
+        /// Shows the spinner and sends every field as query parameters in a single GET. True once
+        /// the server has saved them.
         /// </summary>
         async Task<bool> OnSaveUser()
         {
+            bool saved = false;
 
             popup.IsVisible = true;
             activityIndicator.IsRunning = true;
@@ -391,9 +410,9 @@ System.Text.RegularExpressions.RegexOptions.IgnoreCase, TimeSpan.FromMillisecond
                 _params += "&username=" + HttpUtility.UrlEncode(username.Text);
                 _params += "&mobno=" + HttpUtility.UrlEncode(mobno.Text);
                 // Line breaks in the address become spaces before URL encoding.
-                _params += "&par_add1=" + HttpUtility.UrlEncode(par_add1.Text.Replace(Environment.NewLine, " "));
-                _params += "&par_add2=" + HttpUtility.UrlEncode(par_add2.Text.Replace(Environment.NewLine, " "));
-                _params += "&par_add3=" + HttpUtility.UrlEncode(par_add3.Text.Replace(Environment.NewLine, " "));
+                _params += "&par_add1=" + HttpUtility.UrlEncode(par_add1.Text?.Replace(Environment.NewLine, " "));
+                _params += "&par_add2=" + HttpUtility.UrlEncode(par_add2.Text?.Replace(Environment.NewLine, " "));
+                _params += "&par_add3=" + HttpUtility.UrlEncode(par_add3.Text?.Replace(Environment.NewLine, " "));
                 _params += "&city=" + HttpUtility.UrlEncode(city.Text);
                 _params += "&pin=" + pin.Text;
                 string jsonString = await webService.GetStringAsync(App.pUrl + "UpdateUser.aspx?" + _params);
@@ -402,18 +421,18 @@ System.Text.RegularExpressions.RegexOptions.IgnoreCase, TimeSpan.FromMillisecond
                 if (response[0]["result"].ToString() == "1")
                 {
                     DependencyService.Get<IMessage>().ShortAlert("Details Saved successfully.");
+                    saved = true;
                 }
                 else
                     DependencyService.Get<IMessage>().ShortAlert("Details not saved");
             }
             catch (Exception)
             {
+                DependencyService.Get<IMessage>().ShortAlert("Details not saved");
             }
             activityIndicator.IsRunning = false;
             popup.IsVisible = false;
-            // The result is true on every path. Success or failure reaches the user only through
-            // the short alert.
-            return true;
+            return saved;
         }
 
         void Home_Clicked(object sender, EventArgs e)

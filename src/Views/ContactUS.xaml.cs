@@ -116,6 +116,7 @@ namespace ObmeDor.Views
             {
                 activityIndicator.IsRunning = false;
                 popup.IsVisible = false;
+                await DisplayAlert(App.pTitle, ex.Message, "Ok");
             }
         }
         private async void Cart_Clicked(object sender, EventArgs e)
@@ -230,6 +231,7 @@ namespace ObmeDor.Views
             }
             catch (Exception ex)
             {
+                await DisplayAlert(App.pTitle, ex.Message, "Ok");
             }
 
         }

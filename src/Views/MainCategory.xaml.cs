@@ -74,8 +74,9 @@ namespace ObmeDor.Views
                 _category = new ObservableCollection<Tables>(_Results);
                 lstCatg.ItemsSource = _Results;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                await DisplayAlert(App.pTitle, ex.Message, "Ok");
             }
 
         }

@@ -189,8 +189,8 @@ namespace ObmeDor.Views
                     string result = await client.GetStringAsync(App.pUrl + "/SaveFeedback.aspx?" + url);
                     List<Dictionary<string, object>> dt = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(result);
                     // byte.Parse throws for values outside 0..255 or non-numeric text, which the
-                    // catch swallows with no alert; 1 means saved, 2 means a server failure, any
-                    // other value is treated as not subscribed.
+                    // catch reports as a server failure; 1 means saved, 2 means a server failure,
+                    // any other value is treated as not subscribed.
                     switch (byte.Parse(dt[0]["result"].ToString()))
                     {
                         case 1:
@@ -206,7 +206,7 @@ namespace ObmeDor.Views
                 }
                 catch (Exception ex)
                 {
-
+                    DependencyService.Get<IMessage>().ShortAlert("Sorry but due to some technical reasons we have not received your feedback. Please try again in some time.");
                 }
                 // The popup closes on every attempt, including failed ones, so the typed remarks
                 // stay in the box for a retry.

@@ -21,7 +21,7 @@ namespace ObmeDor.Views
         private string prd_code;
         private string prd_name;
         private string subcatg;
-        private IList<ProductDet> _product;
+        private IList<ProductDet> _product = new List<ProductDet>();
         private bool cModal;
         private HttpClient _client = new HttpClient();
         /// <summary>
@@ -437,37 +437,44 @@ namespace ObmeDor.Views
                 else
                 {
                     var strRequest = "unid=" + App.pDeviceId;
-                    // Name and remarks are free text, so they are escaped before they go into the
-                    // query string.
+                    // Name and remarks are free text and the quantity is typed, so they are escaped
+                    // before they go into the query string.
                     strRequest += "&prd_name=" + Uri.EscapeDataString(prdname.Text ?? "");
                     strRequest += "&remarks=" + Uri.EscapeDataString(remarks.Text ?? "");
-                    strRequest += "&quantity=" + qty.Text;
+                    strRequest += "&quantity=" + Uri.EscapeDataString(qty.Text);
                     strRequest += "&rate=" + rate.Text;
                     strRequest += "&prd_code=" + prdcode.Text;
                     strRequest += "&prd_unit=" + prd_unit.Text;
 
-                    var uri = new Uri(App.pUrl + "/SaveCart.aspx?" + strRequest);
-                    var response = await _client.GetStringAsync(uri);
-                    var jResult = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response);
-                    var res = byte.Parse(jResult[0]["result"].ToString());
-
-                    // Result 0 means an invalid user, 1 success, 2 already in the cart, and
-                    // anything else a failure.
-                    switch (res)
+                    try
                     {
-                        case 0:
-                            DependencyService.Get<IMessage>().ShortAlert("Invalid User. Please check your subscription!");
+                        var uri = new Uri(App.pUrl + "/SaveCart.aspx?" + strRequest);
+                        var response = await _client.GetStringAsync(uri);
+                        var jResult = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response);
+                        var res = byte.Parse(jResult[0]["result"].ToString());
 
-                            break;
-                        case 1:
-                            DependencyService.Get<IMessage>().ShortAlert("Booking Done Successfully!");
-                            break;
-                        case 2:
-                            DependencyService.Get<IMessage>().ShortAlert("Item already exists in the cart. Kindly go to your cart and modify the quantity instead.");
-                            break;
-                        default:
-                            DependencyService.Get<IMessage>().ShortAlert("Booking Failed. Please try again.");
-                            break;
+                        // Result 0 means an invalid user, 1 success, 2 already in the cart, and
+                        // anything else a failure, as is a failed request.
+                        switch (res)
+                        {
+                            case 0:
+                                DependencyService.Get<IMessage>().ShortAlert("Invalid User. Please check your subscription!");
+
+                                break;
+                            case 1:
+                                DependencyService.Get<IMessage>().ShortAlert("Booking Done Successfully!");
+                                break;
+                            case 2:
+                                DependencyService.Get<IMessage>().ShortAlert("Item already exists in the cart. Kindly go to your cart and modify the quantity instead.");
+                                break;
+                            default:
+                                DependencyService.Get<IMessage>().ShortAlert("Booking Failed. Please try again.");
+                                break;
+                        }
+                    }
+                    catch (Exception)
+                    {
+                        DependencyService.Get<IMessage>().ShortAlert("Booking Failed. Please try again.");
                     }
 
                     // The cart count is refreshed whatever the result was.

@@ -146,8 +146,9 @@ namespace ObmeDor.Views
                 // Searching then throws inside SearchText and shows the message as an alert.
                 lstProduct.ItemsSource = itemsList;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                await DisplayAlert(App.pTitle, ex.Message, "Ok");
             }
             // Runs after success or a swallowed failure, so the loading overlay is always cleared.
             popup.IsVisible = false;

@@ -255,37 +255,46 @@ namespace ObmeDor.Views
                 }
                 ((Button)sender).IsEnabled = true;
             }
-            catch (Exception ex) { }
+            catch (Exception ex)
+            {
+                ((Button)sender).IsEnabled = true;
+                await this.DisplayAlert(App.pTitle, "Please try again later", "Ok");
+            }
         }
 
         private async void Resend_Clicked(object sender, EventArgs e)
         {
             ((Button)sender).IsEnabled = false;
-            var json = await _client.GetStringAsync(App.pUrl + "/ResendOtp.aspx?unid=" + App.pDeviceId);
-            List<Dictionary<string, object>> response =
-                 JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(json);
-            // Unlike the other handlers, this one has no try/catch, so a network or parse error
-            // escapes this async void handler and the button stays disabled.
-            Byte resCode = Byte.Parse(response[0]["result"].ToString());
-            if (resCode == 1)
+            try
             {
-                await this.DisplayAlert(App.pTitle, "OTP Sent.", "Ok"); 
-                // On a successful resend a fresh countdown is started with the new expiry.
-                // Int16.Parse throws when "otpexpiry" is not numeric.
-                this.OtpOption(response[0]["otptext"].ToString(), Int16.Parse(response[0]["otpexpiry"].ToString()));
+                var json = await _client.GetStringAsync(App.pUrl + "/ResendOtp.aspx?unid=" + App.pDeviceId);
+                List<Dictionary<string, object>> response =
+                     JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(json);
+                Byte resCode = Byte.Parse(response[0]["result"].ToString());
+                if (resCode == 1)
+                {
+                    await this.DisplayAlert(App.pTitle, "OTP Sent.", "Ok"); 
+                    // On a successful resend a fresh countdown is started with the new expiry.
+                    // Int16.Parse throws when "otpexpiry" is not numeric.
+                    this.OtpOption(response[0]["otptext"].ToString(), Int16.Parse(response[0]["otpexpiry"].ToString()));
+                }
+                else if(resCode==2)
+                {
+                    register.IsVisible = false;
+                    otpChk.IsVisible = true;
+                    otp.Focus();
+                    message.IsVisible = false;
+                }
+                else
+                {
+                    register.IsVisible = false;
+                    otpChk.IsVisible = false;
+                    message.IsVisible = true;
+                }
             }
-            else if(resCode==2)
+            catch (Exception)
             {
-                register.IsVisible = false;
-                otpChk.IsVisible = true;
-                otp.Focus();
-                message.IsVisible = false;
-            }
-            else
-            {
-                register.IsVisible = false;
-                otpChk.IsVisible = false;
-                message.IsVisible = true;
+                await this.DisplayAlert(App.pTitle, "Please try again later", "Ok");
             }
             ((Button)sender).IsEnabled = true;
         }
@@ -319,7 +328,7 @@ namespace ObmeDor.Views
                     Application.Current.MainPage = new NavigationPage(new NetConnection(this));
                 }
             }
-            else { await Task.Run(() => { Application.Current.MainPage = new NavigationPage(new NetConnection()); }); }
+            else { Application.Current.MainPage = new NavigationPage(new NetConnection()); }
         }
         private async void OnDeleteRegister(object sender, EventArgs e)
         {
@@ -352,7 +361,7 @@ namespace ObmeDor.Views
                     Application.Current.MainPage = new NavigationPage(new NetConnection(this));
                 }
             }
-            else { await Task.Run(() => { Application.Current.MainPage = new NavigationPage(new NetConnection()); }); }
+            else { Application.Current.MainPage = new NavigationPage(new NetConnection()); }
         }
         /// <summary>
         /// A guest registration sends every field empty with skip=1, and the reply goes through the

@@ -92,6 +92,8 @@ public sealed partial class Phone : IDisposable, IPlatformServices, IMessage, IC
         Plugin.DeviceInfo.CrossDeviceInfo.Current.Id = deviceId;
         CrossConnectivity.Current.IsConnected = online;
         App = new App();
+        // As on Android, only the main thread may change the page on screen.
+        App.PropertyChanging += (_, e) => { if (e.PropertyName == nameof(Application.MainPage) && Thread.CurrentThread != thread) throw new InvalidOperationException("The page on screen was changed off the main thread."); };
         App.DescendantAdded += (_, e) => { if (e.Element is VisualElement v) v.IsPlatformEnabled = true; };
         App.SendStart();
     }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text.Json.Nodes;
 using ObmeDor.Handset;
 using Xunit;
@@ -37,6 +38,12 @@ namespace ObmeDor.Tests
             Assert.Equal("Invalid OTP.", s.Phone.Alerts[^1]);
             s.Tap("Ok");
             s.Phone.Elapse(TimeSpan.FromSeconds(121));
+            s.Down();
+            s.Tap("Ok", "Ok", "Resend OTP", "Ok");
+            s.Up();
+            Assert.Equal(new[] { "Please try again later", "Please try again later" }, s.Phone.Alerts.TakeLast(2));
+            Assert.Contains("[ Ok ] | [ Resend OTP ]\n", s.Screen);
+            Assert.Empty(s.Phone.Errors);
             s.Tap("Resend OTP");
             Assert.Equal("OTP Sent.", s.Phone.Alerts[^1]);
             s.Tap("Ok");
@@ -65,7 +72,11 @@ namespace ObmeDor.Tests
         {
             using var s = new Session();
             Register(s, "9876543210");
+            s.Phone.Offline();
             s.Tap("Re Register");
+            Assert.Contains("--- NetConnection ---", s.Screen);
+            s.Phone.Online();
+            s.Tap("Retry", "Re Register");
             Assert.Contains("CTextBox mobno", s.Screen);
             Assert.Contains("Title: Register", s.Screen);
 
@@ -74,6 +85,12 @@ namespace ObmeDor.Tests
             s.Tap("Check for Approval");
             Assert.Contains("Please check again later.", s.Screen);
             Assert.Contains("[ Check for Approval ]", s.Screen);
+            s.Phone.Offline();
+            s.Tap("Check for Approval");
+            Assert.Contains("--- NetConnection ---", s.Screen);
+            s.Phone.Online();
+            s.Tap("Retry");
+            Assert.Empty(s.Phone.Errors);
 
             var data = JsonNode.Parse(File.ReadAllText(s.DataFile));
             data["customers"].AsArray().Add(new JsonObject { ["MOBNO"] = "9000000001", ["USERNAME"] = "Ravi" });
@@ -93,6 +110,11 @@ namespace ObmeDor.Tests
             Assert.Contains("CTextBox username (User Name): Asha Patil", screen);
             Assert.Contains("CTextBox city (City): Pune", screen);
             s.Phone.Type("city", "Mumbai");
+            s.Down();
+            s.Tap("Save Profile");
+            s.Up();
+            Assert.Equal("Details not saved", s.Phone.Toasts[^1]);
+            Assert.Contains("--- ChangeProfile ---", s.Screen);
             s.Tap("Save Profile");
             Assert.Contains("Details Saved successfully.", s.Phone.Toasts);
             Assert.Equal("Mumbai", s.Device.Profile.CITY);
@@ -104,10 +126,29 @@ namespace ObmeDor.Tests
             s.Tap("Ok");
             Assert.Contains("Entry otp", s.Screen);
             Assert.Equal("9876543210", s.Device.Profile.MOBNO);
+            s.Phone.Elapse(TimeSpan.FromSeconds(121));
+            s.Down();
+            s.Tap("Ok", "Ok", "Resend OTP", "Ok");
+            s.Up();
+            Assert.Equal(new[] { "Please try again later", "Some Issue. OTP not sent. Try again later!" }, s.Phone.Alerts.TakeLast(2));
+            Assert.Empty(s.Phone.Errors);
+            s.Tap("Resend OTP", "Ok");
             s.Phone.Type("otp", s.Server.LastOtp("9988776655"));
             s.Tap("Ok");
             Assert.Equal("9988776655", s.Device.Profile.MOBNO);
             Assert.Equal(2, s.Phone.Toasts.FindAll(t => t == "Details Saved successfully.").Count);
+
+            s.Down();
+            s.Tap("Manage Profile");
+            s.Up();
+            s.Phone.Type("mobno", "9876543210");
+            s.Phone.Type("username", "Asha Patil");
+            s.Phone.Type("pin", "411045");
+            s.Tap("Save Profile", "Ok");
+            s.Phone.Type("otp", s.Server.LastOtp("9876543210"));
+            s.Tap("Ok");
+            Assert.Equal("Details Saved successfully.", s.Phone.Toasts[^1]);
+            Assert.Equal("9876543210", s.Device.Profile.MOBNO);
         }
 
         [Theory]

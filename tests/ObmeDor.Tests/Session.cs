@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using ObmeDor.Handset;
 using ShopServer;
 using Xunit;
@@ -37,6 +39,18 @@ namespace ObmeDor.Tests
         }
 
         public Device Device => Server.State.GetDevice(DeviceId);
+
+        /// <summary>Points the app at a loopback port where nothing listens, so each request fails
+        /// as on a lost network, until Up.</summary>
+        public void Down()
+        {
+            var port = new TcpListener(IPAddress.Loopback, 0);
+            port.Start();
+            App.pUrl = $"http://{IPAddress.Loopback}:{((IPEndPoint)port.LocalEndpoint).Port}/";
+            port.Stop();
+        }
+
+        public void Up() => App.pUrl = Server.BaseUrl;
 
         public void Dispose()
         {

@@ -32,6 +32,14 @@ namespace ObmeDor.Tests
             Assert.Empty(s.Device.Cart);
             s.Phone.Type("qty", "12");
             Assert.Contains("= ₹ 1020.00", s.Screen);
+            s.Down();
+            s.Tap("Save");
+            s.Up();
+            Assert.Equal("Booking Failed. Please try again.", s.Phone.Toasts.Last());
+            Assert.Empty(s.Phone.Errors);
+            Assert.Empty(s.Device.Cart);
+            s.Tap("Book Now");
+            s.Phone.Type("qty", "12");
             s.Tap("Save");
             Assert.Equal("Booking Done Successfully!", s.Phone.Toasts.Last());
             Assert.Contains("<cart.png> | 1 |", s.Screen);
@@ -191,7 +199,12 @@ namespace ObmeDor.Tests
             s.Tap("More", "Send Feedback", "Send");
             Assert.Equal("Please enter some title / Description", s.Phone.Toasts.Last());
             s.Phone.Type("txtRemarks", "Great shop");
+            s.Down();
             s.Tap("Send");
+            s.Up();
+            Assert.Equal("Sorry but due to some technical reasons we have not received your feedback. Please try again in some time.", s.Phone.Toasts.Last());
+            Assert.Empty(s.Device.Feedback);
+            s.Tap("Send Feedback", "Send");
             Assert.Equal("Thanks for your feedback.", s.Phone.Toasts.Last());
             Assert.Equal(new[] { "Great shop" }, s.Device.Feedback);
         }
