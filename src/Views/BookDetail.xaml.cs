@@ -5,6 +5,7 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Net.Http;
+using System.Threading.Tasks;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -122,7 +123,7 @@ namespace ObmeDor.Views
             activityIndicator.IsRunning = false;
         }
 
-        async void GoBack()
+        async Task GoBack()
         {
             // wait till pop gets finished
             await Navigation.PopAsync();
@@ -156,16 +157,16 @@ namespace ObmeDor.Views
             popup.IsVisible = false;
         }
 
-        void Back_Tapped(object sender, EventArgs e)
+        async void Back_Tapped(object sender, EventArgs e)
         {
             if (isTap == false)
             {
                 isTap = true;
 
                 // This will pop the current page off the navigation stack
-                GoBack();
+                await GoBack();
 
-                // GoBack is not awaited, so the flag clears before the pop finishes.
+                // The flag clears once the pop has finished.
                 isTap = false;
             }
         }

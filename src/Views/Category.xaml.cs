@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Net.Http;
+using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
@@ -183,16 +184,16 @@ namespace ObmeDor.Views
             }
             isTap = false;
         }
-        private void Back_Tapped(object sender, EventArgs e)
+        private async void Back_Tapped(object sender, EventArgs e)
         {
             if (isTap == true)
                 return;
             else
                 isTap = true;
-            GoBack();
+            await GoBack();
             isTap = false;
         }
-        private async void GoBack()
+        private async Task GoBack()
         {
             await Navigation.PopAsync();
         }

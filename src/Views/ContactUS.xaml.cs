@@ -215,6 +215,7 @@ namespace ObmeDor.Views
             }
             catch (Exception ex)
             {
+                await DisplayAlert(App.pTitle, ex.Message, "Ok");
             }
         }
         async void OnWhatsapp_Tapped(object sender, EventArgs e)

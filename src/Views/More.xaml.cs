@@ -134,7 +134,7 @@ namespace ObmeDor.Views
                     }
                     catch (Exception ex)
                     {
-
+                        await DisplayAlert(App.pTitle, ex.Message, "Ok");
                     }
                     break;
                 case 6:
@@ -233,12 +233,12 @@ namespace ObmeDor.Views
                 List<Dictionary<string, object>> dt = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(result);
                 DependencyService.Get<IMessage>().ShortAlert(dt[0]["message"].ToString());
                 // The main page is replaced only after the logout reply parses; any failure leaves
-                // the user on this page with no message.
+                // the user on this page with the error shown.
                 Application.Current.MainPage = new MainPage();
             }
             catch (Exception ex)
             {
-
+                await DisplayAlert(App.pTitle, ex.Message, "Ok");
             }
         }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
+using System.Threading.Tasks;
 using ObmeDor.Models;
 using ObmeDor.Services;
 using Xamarin.Essentials;
@@ -81,7 +82,7 @@ namespace ObmeDor.Views
         /// Back closes the innermost overlay first (specification, then booking) and leaves the
         /// page only when neither is open.
         /// </summary>
-        private async void GoBack()
+        private async Task GoBack()
         {
             if (specification.IsVisible)
             {
@@ -331,8 +332,8 @@ namespace ObmeDor.Views
 
         /// <summary>
         /// The server is asked before the form opens. Status 1 opens the booking form, 2 means the
-        /// item is already in the cart, 3 is a failed check, and anything else is treated as a
-        /// subscription problem.
+        /// item is already in the cart, 3 is a failed check, as is a failed request, and anything
+        /// else is treated as a subscription problem.
         /// </summary>
         private async void Button_Clicked_2(object sender, EventArgs e)
         {
@@ -391,7 +392,7 @@ namespace ObmeDor.Views
                 }
                 catch (Exception)
                 {
-
+                    DependencyService.Get<IMessage>().ShortAlert("Booking Failed. Please try again.");
                 }
             }
             else
@@ -564,12 +565,12 @@ namespace ObmeDor.Views
 
         }
 
-        private void Back_Tapped(object sender, EventArgs e)
+        private async void Back_Tapped(object sender, EventArgs e)
         {
             if (isTap)
                 return;
             isTap = true;
-            GoBack();
+            await GoBack();
             isTap = false;
         }
 

@@ -101,6 +101,7 @@ namespace ObmeDor.Views
             {
                 activityIndicator.IsRunning = false;
                 btnRegister.IsEnabled = true;
+                await this.DisplayAlert(App.pTitle, "Please try again later", "Ok");
             }
         }
         private void ChkStatus(List<Dictionary<string, object>> result)
@@ -109,8 +110,8 @@ namespace ObmeDor.Views
             try
             {
                 // Every reply is a JSON array whose first object has a numeric "result" field. A
-                // missing key, an empty array or a value outside 0..255 throws here, and the empty
-                // catch below then leaves the current view as it is.
+                // missing key, an empty array or a value outside 0..255 throws here, and the catch
+                // below then leaves the current view as it is and asks to try again.
                 Byte resCode = Byte.Parse(result[0]["result"].ToString());                
                 string uName = "Guest";
                 if (!string.IsNullOrWhiteSpace(username.Text))
@@ -170,7 +171,7 @@ namespace ObmeDor.Views
                         break;
                 }
             }
-            catch (Exception ex) { }
+            catch (Exception ex) { this.DisplayAlert(App.pTitle, "Please try again later", "Ok"); }
             // This runs even after a parse failure, so Register can always be pressed again.
             btnRegister.IsEnabled = true;
         }
