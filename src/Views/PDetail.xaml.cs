@@ -111,7 +111,7 @@ namespace ObmeDor.Views
         /// </summary>
         private void GetProduct(string search = "")
         {
-            cview.ItemTemplate = new DataTemplate(new cm { root = this }.LoadDataTemplate);
+            cview.ItemTemplate = new DataTemplate(new ProductCardTemplate { root = this }.LoadDataTemplate);
             cview1.ItemTemplate = ProductImageTemplate;
             if (!string.IsNullOrWhiteSpace(search))
             {

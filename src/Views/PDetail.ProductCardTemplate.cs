@@ -9,7 +9,7 @@ namespace ObmeDor.Views
 {	
 	public partial class PDetail : ContentPage
 	{
-		private sealed partial class cm
+		private sealed partial class ProductCardTemplate
 		{
 			internal PDetail root;
 
