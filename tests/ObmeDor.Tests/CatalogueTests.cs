@@ -11,7 +11,7 @@ namespace ObmeDor.Tests
         static int Rows(string screen) => screen.Split('\n').Count(l => l.StartsWith("- "));
 
         [Fact]
-        public void Job05_home_shows_main_categories_and_cart_badge_and_back_asks_to_exit()
+        public void Home_shows_main_categories_and_cart_badge_and_back_asks_to_exit()
         {
             using (var s = new Session("dev-registered"))
             {
@@ -33,7 +33,7 @@ namespace ObmeDor.Tests
         }
 
         [Fact]
-        public void Job06_category_groups_under_headings_filters_and_opens_subcategories()
+        public void Category_groups_under_headings_filters_and_opens_subcategories()
         {
             using (var s = new Session("dev-registered"))
             {
@@ -53,7 +53,7 @@ namespace ObmeDor.Tests
         }
 
         [Fact]
-        public void Job07_subcategories_show_counts_and_open_products()
+        public void Subcategories_show_counts_and_open_products()
         {
             using (var s = new Session("dev-registered"))
             {
@@ -68,7 +68,7 @@ namespace ObmeDor.Tests
         }
 
         [Fact]
-        public void Job08_products_show_prices_and_stock_filter_and_open_the_tapped_one()
+        public void Products_show_prices_and_stock_filter_and_open_the_tapped_one()
         {
             using (var s = new Session("dev-registered"))
             {
@@ -86,7 +86,7 @@ namespace ObmeDor.Tests
         }
 
         [Fact]
-        public void Job09_detail_shows_cards_swipes_specification_and_opens_picture()
+        public void Detail_shows_cards_swipes_specification_and_opens_picture()
         {
             using (var s = new Session("dev-registered"))
             {
@@ -113,7 +113,7 @@ namespace ObmeDor.Tests
         }
 
         [Fact]
-        public void Job13_search_tab_lists_every_product_filters_and_opens_detail()
+        public void Search_tab_lists_every_product_filters_and_opens_detail()
         {
             using (var s = new Session("dev-registered"))
             {

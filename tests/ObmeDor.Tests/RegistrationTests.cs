@@ -18,7 +18,7 @@ namespace ObmeDor.Tests
         }
 
         [Fact]
-        public void Job02_register_checks_fields_then_verifies_otp_with_resend()
+        public void Register_checks_fields_then_verifies_otp_with_resend()
         {
             using var s = new Session();
             s.Tap("Register", "Ok");
@@ -58,7 +58,7 @@ namespace ObmeDor.Tests
         }
 
         [Fact]
-        public void Job03_skip_enters_as_guest()
+        public void Skip_enters_as_guest()
         {
             using var s = new Session();
             s.Tap("Skip");
@@ -68,7 +68,7 @@ namespace ObmeDor.Tests
         }
 
         [Fact]
-        public void Job04_re_register_returns_to_form_and_approval_waits_for_the_shop()
+        public void Re_register_returns_to_form_and_approval_waits_for_the_shop()
         {
             using var s = new Session();
             Register(s, "9876543210");
@@ -101,7 +101,7 @@ namespace ObmeDor.Tests
         }
 
         [Fact]
-        public void Job16_manage_profile_saves_and_verifies_a_new_mobile_by_otp()
+        public void Manage_profile_saves_and_verifies_a_new_mobile_by_otp()
         {
             using var s = new Session("dev-registered");
             s.Tap("More", "Manage Profile");

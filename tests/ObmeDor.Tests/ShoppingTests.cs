@@ -15,7 +15,7 @@ namespace ObmeDor.Tests
         }
 
         [Fact]
-        public void Job10_booking_checks_the_quantity_books_once_and_refuses_out_of_stock()
+        public void Booking_checks_the_quantity_books_once_and_refuses_out_of_stock()
         {
             using var s = new Session("dev-registered");
             s.Tap("stationery.jpg", "Notebooks", "Ruled Notebooks", "A4 Ruled Notebook 200 Pages", "Book Now");
@@ -55,7 +55,7 @@ namespace ObmeDor.Tests
         }
 
         [Fact]
-        public void Job11_cart_edits_removes_and_places_the_order()
+        public void Cart_edits_removes_and_places_the_order()
         {
             using var s = new Session("dev-registered");
             Book(s, "12", "stationery.jpg", "Notebooks", "Ruled Notebooks", "A4 Ruled Notebook 200 Pages");
@@ -115,7 +115,7 @@ namespace ObmeDor.Tests
         }
 
         [Fact]
-        public void Job12_orders_list_the_devices_orders_and_open_their_lines()
+        public void Orders_list_the_devices_orders_and_open_their_lines()
         {
             using (var g = new Session())
             {
@@ -135,7 +135,7 @@ namespace ObmeDor.Tests
         }
 
         [Fact]
-        public void Job14_about_us_shows_the_servers_subject_and_text()
+        public void About_us_shows_the_servers_subject_and_text()
         {
             using var s = new Session("dev-registered");
             s.Server.State.Data.about.SUBJECT = "About Us Today";
@@ -146,7 +146,7 @@ namespace ObmeDor.Tests
         }
 
         [Fact]
-        public void Job15_contact_shows_the_shop_dials_mails_and_opens_links()
+        public void Contact_shows_the_shop_dials_mails_and_opens_links()
         {
             using var s = new Session("dev-registered");
             s.Tap("More", "Contact");
@@ -184,7 +184,7 @@ namespace ObmeDor.Tests
         }
 
         [Fact]
-        public void Job17_share_sends_the_servers_message_to_the_share_sheet()
+        public void Share_sends_the_servers_message_to_the_share_sheet()
         {
             using var s = new Session("dev-registered");
             s.Tap("More", "Share this App");
@@ -193,7 +193,7 @@ namespace ObmeDor.Tests
         }
 
         [Fact]
-        public void Job18_feedback_refuses_empty_remarks_and_sends_others()
+        public void Feedback_refuses_empty_remarks_and_sends_others()
         {
             using var s = new Session("dev-registered");
             s.Tap("More", "Send Feedback", "Send");

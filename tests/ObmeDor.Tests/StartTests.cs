@@ -5,7 +5,7 @@ namespace ObmeDor.Tests
     public class StartTests
     {
         [Fact]
-        public void Job01_start_new_device_sees_register_and_offline_start_retries()
+        public void Start_new_device_sees_register_and_offline_start_retries()
         {
             using (var s = new Session(online: false))
             {
