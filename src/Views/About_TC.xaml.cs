@@ -50,12 +50,12 @@ namespace ObmeDor.Views
                 // showing.
                 fcart.IsVisible = false;
                 HttpClient client = new HttpClient();
-                var CartFotmVar = "unid=" + App.pDeviceId;
-                var response = await client.GetStringAsync(App.pUrl + "getCart.aspx?" + CartFotmVar);
-                var tempOrderCou = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response);
+                var strRequest = "unid=" + App.pDeviceId;
+                var response = await client.GetStringAsync(App.pUrl + "getCart.aspx?" + strRequest);
+                var result = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response);
                 // A reply such as [{"CNT":"3"}] shows "3". An empty list or a non-numeric value
                 // throws, and the badge stays hidden.
-                short cartCount = short.Parse(tempOrderCou[0]["CNT"].ToString());
+                short cartCount = short.Parse(result[0]["CNT"].ToString());
                 if (cartCount != 0)
                 {
                     cart.Text = cartCount.ToString();
@@ -74,10 +74,10 @@ namespace ObmeDor.Views
             {
                 HttpClient client = new HttpClient();
                 var response = await client.GetStringAsync(App.pUrl + (cType == "A" ? "AboutUs.aspx?" : "TC.aspx?"));
-                var temp = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response);
+                var result = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response);
                 // The server's SUBJECT replaces the title set in the constructor.
-                title1.Text = temp[0]["SUBJECT"].ToString();
-                detail.Text = temp[0]["MSG"].ToString();
+                title1.Text = result[0]["SUBJECT"].ToString();
+                detail.Text = result[0]["MSG"].ToString();
             }
             catch (Exception ex) { await DisplayAlert(App.pTitle, ex.Message, "Ok"); }
         }

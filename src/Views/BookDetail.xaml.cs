@@ -68,16 +68,16 @@ namespace ObmeDor.Views
                 fcart.IsVisible = false;
 
                 HttpClient httpClient = new HttpClient();
-                string httpea = "unid=" + App.pDeviceId;
+                string strRequest = "unid=" + App.pDeviceId;
 
-                var response1 = await httpClient.GetStringAsync(App.pUrl + "getCart.aspx?" + httpea);
-                var dymFood2 = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response1);
+                var response = await httpClient.GetStringAsync(App.pUrl + "getCart.aspx?" + strRequest);
+                var result = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response);
 
-                int gcart = short.Parse(dymFood2[0]["CNT"].ToString());
+                int count = short.Parse(result[0]["CNT"].ToString());
 
-                cart.Text = gcart.ToString();
+                cart.Text = count.ToString();
 
-                if (gcart != 0)
+                if (count != 0)
                 {
                     fcart.IsVisible = true;
                 }
@@ -93,21 +93,21 @@ namespace ObmeDor.Views
         {
             try
             {
-                HttpClient httpClient1 = new HttpClient();
-                string httpea1 = "unid=" + App.pDeviceId;
-                httpea1 += "&type=" + "O";
-                httpea1 += "&option=" + "details";
-                httpea1 += "&cnd=" + cOrd.ToString();
+                HttpClient httpClient = new HttpClient();
+                string strRequest = "unid=" + App.pDeviceId;
+                strRequest += "&type=" + "O";
+                strRequest += "&option=" + "details";
+                strRequest += "&cnd=" + cOrd.ToString();
 
-                var i1 = await httpClient1.GetStringAsync(App.pUrl + "getBooking.aspx?" + httpea1);
-                var dymFood1 = JsonConvert.DeserializeObject<List<OrderDet>>(i1);
-                lstBook.ItemsSource = dymFood1;
+                var response = await httpClient.GetStringAsync(App.pUrl + "getBooking.aspx?" + strRequest);
+                var lines = JsonConvert.DeserializeObject<List<OrderDet>>(response);
+                lstBook.ItemsSource = lines;
 
                 // An empty list leaves the header labels blank; only the first line fills name,
                 // date and address.
-                if (dymFood1.Count != 0)
+                if (lines.Count != 0)
                 {
-                    var oItem = dymFood1.ElementAt(0);
+                    var oItem = lines.ElementAt(0);
                     username.Text = oItem.USERNAME;
                     billdate.Text = oItem.BILLDATE;
                     // The address arrives with <br/> breaks. A null PAR_ADD1 throws, and the catch

@@ -54,11 +54,11 @@ namespace ObmeDor.Views
             {
                 fcart.IsVisible = false;
                 var client = new HttpClient();
-                var searchForHttpUrl = "?";
-                searchForHttpUrl += "unid=" + App.pDeviceId;
-                var response = await client.GetStringAsync(App.pUrl + "getCart.aspx" + searchForHttpUrl);
-                var objs = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response);
-                var cartCount = Int16.Parse(objs[0]["CNT"].ToString());
+                var strRequest = "?";
+                strRequest += "unid=" + App.pDeviceId;
+                var response = await client.GetStringAsync(App.pUrl + "getCart.aspx" + strRequest);
+                var result = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response);
+                var cartCount = Int16.Parse(result[0]["CNT"].ToString());
                 cart.Text = cartCount.ToString();
                 if (cartCount != 0)
                 {
@@ -78,20 +78,20 @@ namespace ObmeDor.Views
             try
             {
                 var client = new HttpClient();
-                var searchForHttpUrl = "?";
-                searchForHttpUrl = searchForHttpUrl +
+                var strRequest = "?";
+                strRequest = strRequest +
                                    "unid=" + App.pDeviceId;
-                searchForHttpUrl = searchForHttpUrl + "&type=O";
-                searchForHttpUrl = searchForHttpUrl + "&option=summary";
-                searchForHttpUrl = searchForHttpUrl + "&cnd=";
-                var httpUrl = App.pUrl + "getBooking.aspx" + searchForHttpUrl;
+                strRequest = strRequest + "&type=O";
+                strRequest = strRequest + "&option=summary";
+                strRequest = strRequest + "&cnd=";
+                var httpUrl = App.pUrl + "getBooking.aspx" + strRequest;
                 var response = await client.GetStringAsync(httpUrl);
 
-                var _OrderDet = JsonConvert.DeserializeObject<List<OrderDet>>(response);
+                var orders = JsonConvert.DeserializeObject<List<OrderDet>>(response);
 
-                if (_OrderDet.LongCount() != 0)
+                if (orders.LongCount() != 0)
                 {
-                    lstBook.ItemsSource = _OrderDet;
+                    lstBook.ItemsSource = orders;
                     lstBook.IsVisible = true;
                     nocart.IsVisible = false;
                 }
@@ -143,10 +143,10 @@ namespace ObmeDor.Views
 
             isTap = true;
 
-            var _Item = e.Item as OrderDet;
+            var item = e.Item as OrderDet;
 
 
-            await Navigation.PushAsync(new BookDetail((int)_Item.ORDNO));
+            await Navigation.PushAsync(new BookDetail((int)item.ORDNO));
 
             isTap = false;
         }

@@ -68,14 +68,14 @@ namespace ObmeDor.Views
                 fcart.IsVisible = false;
                 HttpClient httpClient = new HttpClient();
                 string slink = "unid=" + App.pDeviceId;
-                var cars = await httpClient.GetStringAsync(App.pUrl + "getCart.aspx?" + slink);
-                var cnt = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(cars);
+                var response = await httpClient.GetStringAsync(App.pUrl + "getCart.aspx?" + slink);
+                var result = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response);
                 // Only the first row's CNT is read; an empty array throws here and the badge stays
                 // hidden.
-                var cc = Int16.Parse(cnt[0]["CNT"].ToString());
-                if (cc != 0)
+                var count = Int16.Parse(result[0]["CNT"].ToString());
+                if (count != 0)
                 {
-                    cart.Text = cc.ToString();
+                    cart.Text = count.ToString();
                     fcart.IsVisible = true;
                 }
                 else
@@ -95,8 +95,8 @@ namespace ObmeDor.Views
                 string slink = "unid=" + App.pDeviceId;
                 slink += "&ntype=I";
                 slink += "&mcatg=" + cCode.ToString();
-                var categ = await httpClient.GetStringAsync(App.pUrl + "getCategory.aspx?" + slink);
-                var response = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Tables>>(categ);
+                var response = await httpClient.GetStringAsync(App.pUrl + "getCategory.aspx?" + slink);
+                var rows = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Tables>>(response);
                 // _category keeps a flat copy of every shown item so SearchText can filter without
                 // the groups.
                 _category = new ObservableCollection<Tables>();
@@ -104,30 +104,30 @@ namespace ObmeDor.Views
 
                 // Only ORD 1 rows become items, FAVORDER 1 forms the first group and FAVORDER 2
                 // the second; rows with any other FAVORDER are never shown.
-                List<Tables> fo = response.Where(c => c.FAVORDER == 1 && c.ORD == 1).ToList();
-                if (fo.Count != 0)
+                List<Tables> firstGroup = rows.Where(c => c.FAVORDER == 1 && c.ORD == 1).ToList();
+                if (firstGroup.Count != 0)
                 {
                     TablesGrp tg = new TablesGrp();
                     // The heading is taken from the ORD 0 row of the same FAVORDER; if the group
                     // has items but no such row, ElementAt throws, the whole list stays empty and
                     // the error is shown.
-                    tg.Heading = response.Where(c => c.ORD == 0 && c.FAVORDER == 1).ElementAt(0).CATEGORY;
-                    foreach (Tables i1 in fo)
+                    tg.Heading = rows.Where(c => c.ORD == 0 && c.FAVORDER == 1).ElementAt(0).CATEGORY;
+                    foreach (Tables item in firstGroup)
                     {
-                        tg.Add(i1);
-                        _category.Add(i1);
+                        tg.Add(item);
+                        _category.Add(item);
                     }
                     lstcategory.Add(tg);
                 }
-                List<Tables> no = response.Where(c => c.FAVORDER == 2 && c.ORD == 1).ToList();
-                if (no.Count != 0)
+                List<Tables> secondGroup = rows.Where(c => c.FAVORDER == 2 && c.ORD == 1).ToList();
+                if (secondGroup.Count != 0)
                 {
                     TablesGrp tg = new TablesGrp();
-                    tg.Heading = response.Where(c => c.ORD == 0 && c.FAVORDER == 2).ElementAt(0).CATEGORY;
-                    foreach (Tables i in no)
+                    tg.Heading = rows.Where(c => c.ORD == 0 && c.FAVORDER == 2).ElementAt(0).CATEGORY;
+                    foreach (Tables item in secondGroup)
                     {
-                        tg.Add(i);
-                        _category.Add(i);
+                        tg.Add(item);
+                        _category.Add(item);
                     }
                     lstcategory.Add(tg);
                 }

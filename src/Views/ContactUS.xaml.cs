@@ -37,15 +37,15 @@ namespace ObmeDor.Views
                 // Hidden first so that a failed request or a zero count leaves no badge.
                 fcart.IsVisible = false;
                 HttpClient client = new HttpClient();
-                var varunid = $"unid=" + App.pDeviceId;
-                string str = await client.GetStringAsync(App.pUrl + "getCart.aspx?" + varunid);
-                var obj = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(str);
+                var strRequest = "unid=" + App.pDeviceId;
+                string response = await client.GetStringAsync(App.pUrl + "getCart.aspx?" + strRequest);
+                var result = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response);
                 // A count outside the short range throws, and the badge stays hidden.
-                var tp = short.Parse(obj[0]["CNT"].ToString());
+                var count = short.Parse(result[0]["CNT"].ToString());
 
-                if (tp != 0)
+                if (count != 0)
                 {
-                    cart.Text = tp.ToString();
+                    cart.Text = count.ToString();
                     fcart.IsVisible = true;
                 }
                 else
@@ -62,19 +62,19 @@ namespace ObmeDor.Views
             try
             {
                 HttpClient client = new HttpClient();
-                string str = await client.GetStringAsync(App.pUrl + "getCDet.aspx?unid=" + App.pDeviceId);
-                var obj = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(str);
+                string response = await client.GetStringAsync(App.pUrl + "getCDet.aspx?unid=" + App.pDeviceId);
+                var result = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response);
 
-                compname.Text = obj[0]["COMPNAME"].ToString();
-                addr.Text = obj[0]["CONTACT"].ToString();
-                mobno.Text = obj[0]["TELNO1"].ToString();
-                email.Text = obj[0]["EMAIL"].ToString();
-                callno = obj[0]["CALLNO"].ToString();
-                if (!string.IsNullOrWhiteSpace(obj[0]["PAYLINK"].ToString()))
+                compname.Text = result[0]["COMPNAME"].ToString();
+                addr.Text = result[0]["CONTACT"].ToString();
+                mobno.Text = result[0]["TELNO1"].ToString();
+                email.Text = result[0]["EMAIL"].ToString();
+                callno = result[0]["CALLNO"].ToString();
+                if (!string.IsNullOrWhiteSpace(result[0]["PAYLINK"].ToString()))
                 {
                     // PAYLINK holds up to two links separated by "`!~". The first is shown as
                     // PAYTM and the second as Google Play. Any further parts are ignored.
-                    paymentlink = obj[0]["PAYLINK"].ToString().Split(new[] { "`!~" }, StringSplitOptions.None);
+                    paymentlink = result[0]["PAYLINK"].ToString().Split(new[] { "`!~" }, StringSplitOptions.None);
                     if (!string.IsNullOrWhiteSpace(paymentlink[0]))
                     {
                         lblpaylink1.Text = "PAYTM : " + paymentlink[0];
@@ -145,8 +145,8 @@ namespace ObmeDor.Views
 
                 // CALLNO may hold several comma-separated numbers, and each becomes an option in
                 // the sheet.
-                string[] cmpno = callno.Split(new char[] { ',' });
-                string action = await DisplayActionSheet("Call", "Cancel", null, cmpno);
+                string[] numbers = callno.Split(new char[] { ',' });
+                string action = await DisplayActionSheet("Call", "Cancel", null, numbers);
                 // A blank result or Cancel means no number was picked, so nothing is dialed.
                 if (!string.IsNullOrWhiteSpace(action) && action != "Cancel")
                 {
@@ -201,17 +201,17 @@ namespace ObmeDor.Views
                 byte idx = 0;
                 // Assumes the tap recognizer is the first gesture recognizer on the tapped
                 // StackLayout.
-                var k = ((sender as StackLayout).GestureRecognizers[0] as TapGestureRecognizer);
-                byte.TryParse(k.CommandParameter.ToString(), out idx);
+                var tap = ((sender as StackLayout).GestureRecognizers[0] as TapGestureRecognizer);
+                byte.TryParse(tap.CommandParameter.ToString(), out idx);
                 // The index comes from the XAML CommandParameter, "0" for the first link and "1"
                 // for the second. If parsing fails, idx stays 0.
                 string url = paymentlink[idx];
-                var op = new BrowserLaunchOptions();
-                op.LaunchMode = BrowserLaunchMode.SystemPreferred;
-                op.TitleMode = BrowserTitleMode.Show;
-                op.PreferredToolbarColor = Color.AliceBlue;
-                op.PreferredControlColor = Color.Violet;
-                await Browser.OpenAsync(url, op);
+                var options = new BrowserLaunchOptions();
+                options.LaunchMode = BrowserLaunchMode.SystemPreferred;
+                options.TitleMode = BrowserTitleMode.Show;
+                options.PreferredToolbarColor = Color.AliceBlue;
+                options.PreferredControlColor = Color.Violet;
+                await Browser.OpenAsync(url, options);
             }
             catch (Exception ex)
             {
@@ -223,11 +223,11 @@ namespace ObmeDor.Views
             try
             {
                 HttpClient client = new HttpClient();
-                string str = await client.GetStringAsync(App.pUrl + "GetDetails.aspx?type=N");
-                var obj = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(str);
+                string response = await client.GetStringAsync(App.pUrl + "GetDetails.aspx?type=N");
+                var result = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response);
                 // The number is fetched again on every tap instead of reusing GetData. "91" is
                 // prepended, so SMSNO must not already carry it.
-                await Launcher.OpenAsync(new Uri("whatsapp://send?phone=91" + obj[0]["SMSNO"].ToString()));
+                await Launcher.OpenAsync(new Uri("whatsapp://send?phone=91" + result[0]["SMSNO"].ToString()));
 
             }
             catch (Exception ex)

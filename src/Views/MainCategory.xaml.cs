@@ -33,14 +33,14 @@ namespace ObmeDor.Views
                 fcart.IsVisible = false;
                 HttpClient client = new HttpClient();
                 var uri = App.pUrl + "getCart.aspx?" + "unid=" + App.pDeviceId;
-                var get_list = await client.GetStringAsync(uri);
-                var _Results = JsonConvert.DeserializeObject<System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>>>(get_list);
+                var response = await client.GetStringAsync(uri);
+                var result = JsonConvert.DeserializeObject<System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>>>(response);
                 // Only the first row's CNT is read; an empty list or a non-numeric value throws
                 // and is swallowed below, leaving the badge hidden.
-                var CNT = short.Parse(_Results[0]["CNT"].ToString());
-                if (CNT != 0)
+                var count = short.Parse(result[0]["CNT"].ToString());
+                if (count != 0)
                 {
-                    cart.Text = CNT.ToString();
+                    cart.Text = count.ToString();
                     fcart.IsVisible = true;
                 }
                 else
@@ -69,10 +69,10 @@ namespace ObmeDor.Views
             {
                 HttpClient client = new HttpClient();
                 var uri = App.pUrl + "getMainCatg.aspx?" + "unid=" + App.pDeviceId;
-                var get_list = await client.GetStringAsync(uri);
-                var _Results = JsonConvert.DeserializeObject<System.Collections.Generic.List<Tables>>(get_list);
-                _category = new ObservableCollection<Tables>(_Results);
-                lstCatg.ItemsSource = _Results;
+                var response = await client.GetStringAsync(uri);
+                var categories = JsonConvert.DeserializeObject<System.Collections.Generic.List<Tables>>(response);
+                _category = new ObservableCollection<Tables>(categories);
+                lstCatg.ItemsSource = categories;
             }
             catch (Exception ex)
             {

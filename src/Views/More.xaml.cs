@@ -218,8 +218,8 @@ namespace ObmeDor.Views
         {
             // DisplayAlert returns true for the first button, here "Cancel", so sign-out proceeds
             // only when it returns false ("Ok").
-            bool isbutton = await DisplayAlert(App.pTitle, "Are you sure want to Signout?", "Cancel", "Ok");
-            if (!isbutton)
+            bool cancel = await DisplayAlert(App.pTitle, "Are you sure want to Signout?", "Cancel", "Ok");
+            if (!cancel)
                 OnLogout();
         }
 

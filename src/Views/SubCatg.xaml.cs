@@ -44,10 +44,10 @@ namespace ObmeDor.Views
                 fcart.IsVisible = false;
                 HttpClient httpClient = new HttpClient();
                 var json = await httpClient.GetStringAsync(App.pUrl + "getCart.aspx?unid=" + App.pDeviceId);
-                var cnt = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(json);
-                var cc = Int16.Parse(cnt[0]["CNT"].ToString());
-                cart.Text = cc.ToString();
-                fcart.IsVisible = cc != 0;
+                var result = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(json);
+                var count = Int16.Parse(result[0]["CNT"].ToString());
+                cart.Text = count.ToString();
+                fcart.IsVisible = count != 0;
             }
             catch (Exception)
             {
