@@ -68,9 +68,9 @@ namespace ObmeDor.Views
 
                 // The count must parse as a short. An empty or malformed reply lands in the catch,
                 // which leaves the badge hidden.
-                int op = short.Parse(response[0]["CNT"].ToString());
-                cart.Text = op.ToString();
-                if (op != 0)
+                int count = short.Parse(response[0]["CNT"].ToString());
+                cart.Text = count.ToString();
+                if (count != 0)
                     fcart.IsVisible = true;
                 else
                     fcart.IsVisible = false;
@@ -160,21 +160,21 @@ namespace ObmeDor.Views
 
         async void OnSave(object sender, EventArgs e)
         {
-            bool ok = false;
-            // Checks run in order, and ok set to true marks a failed check. Once a check fails,
-            // the later checks are skipped, so only one alert is shown.
+            bool invalid = false;
+            // Checks run in order, and invalid set to true marks a failed check. Once a check
+            // fails, the later checks are skipped, so only one alert is shown.
             if (string.IsNullOrWhiteSpace(mobno.Text))
             {
                 await DisplayAlert(App.pTitle, "Please enter Mobile No.", "Ok");
-                ok = true;
+                invalid = true;
             }
             else if (mobno.Text.Substring(0, 1) == "0" || mobno.Text.Substring(0, 1) == "+" || mobno.Text.Length <= 9)
             {
                 await DisplayAlert(App.pTitle, "Please enter a valid 10 digit Mobile No. It should not start with 0 or + ", "Ok");
-                ok = true;
+                invalid = true;
             }
 
-            if (!ok)
+            if (!invalid)
             {
                 if (!string.IsNullOrEmpty(email.Text))
                 {
@@ -183,65 +183,61 @@ namespace ObmeDor.Views
                     {
                         // The 250 ms timeout bounds matching time. A timeout counts as an invalid
                         // e-mail.
-                        ok = !System.Text.RegularExpressions.Regex.IsMatch(emailaddress,
+                        invalid = !System.Text.RegularExpressions.Regex.IsMatch(emailaddress,
 @"^(?("")("".+?(?<!\\)""@)|(([0-9a-z]((\.(?!\.))|[-!#\$%&'\*\+/=\?\^`\{\}\|~\w])*)(?<=[0-9a-z])@))(?(\[)(\[(\d{1,3}\.){3}\d{1,3}\])|(([0-9a-z][-0-9a-z]*[0-9a-z]*\.)+[a-z0-9][\-a-z0-9]{0,22}[a-z0-9]))$",
 System.Text.RegularExpressions.RegexOptions.IgnoreCase, TimeSpan.FromMilliseconds(250));
                     }
                     catch (System.Text.RegularExpressions.RegexMatchTimeoutException)
                     {
-                        ok = true;
+                        invalid = true;
                     }
-                    if (ok)
+                    if (invalid)
                     {
                         await DisplayAlert(App.pTitle, "Please enter a valid Email", "Ok");
-                        ok = true;
                     }
                 }
             }
 
-            if (!ok)
+            if (!invalid)
             {
                 if (string.IsNullOrWhiteSpace(pin.Text))
                 {
                     await DisplayAlert(App.pTitle, "Please enter PIN Code.", "Ok");
-                    ok = true;
+                    invalid = true;
                 }
-                else
-                    ok = false;
             }
-            if (!ok)
+            if (!invalid)
             {
                 if (string.IsNullOrWhiteSpace(username.Text) || username.Text.ToUpper() == "GUEST")
                 {
                     await DisplayAlert(App.pTitle, "Please enter a valid Usr Name.", "Ok");
-                    ok = true;
+                    invalid = true;
                 }
             }
 
-            if (!ok && cRegister)
+            if (!invalid && cRegister)
             {
                 // Address and city are required only in register mode. Any one non-blank address
                 // line is enough.
                 if (string.IsNullOrWhiteSpace(par_add1.Text + par_add2.Text + par_add3.Text))
                 {
                     await DisplayAlert(App.pTitle, "Please enter Delivery Address.", "Ok");
-                    ok = true;
+                    invalid = true;
                 }
-                if (!ok)
+                if (!invalid)
                     if (string.IsNullOrWhiteSpace(city.Text))
                     {
                         await DisplayAlert(App.pTitle, "Please enter City.", "Ok");
-                        ok = true;
+                        invalid = true;
                     }
             }
-            if (!ok)
+            if (!invalid)
             {
                 // A verified number saves and leaves once it is saved. Otherwise an SMS code is
                 // requested first, and saving waits for it.
                 if (verify)
                 {
-                    ok = await OnSaveUser();
-                    if (ok) await Navigation.PopAsync();
+                    if (await OnSaveUser()) await Navigation.PopAsync();
                 }
                 else
                     VerifyMobile();
@@ -260,8 +256,8 @@ System.Text.RegularExpressions.RegexOptions.IgnoreCase, TimeSpan.FromMillisecond
                 activityIndicator.IsRunning = false;
                 // Only a result of 1 opens the OTP panel. Parse or network failures leave the form
                 // as it is, with the same alert as a refused request.
-                byte op = byte.Parse(response[0]["result"].ToString());
-                if (op == 1)
+                byte status = byte.Parse(response[0]["result"].ToString());
+                if (status == 1)
                 {
                     await DisplayAlert(App.pTitle, "OTP Sent.", "Ok");
                     OtpOption(response[0]["otptext"].ToString(), short.Parse(response[0]["otpexpiry"].ToString()));

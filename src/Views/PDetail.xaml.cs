@@ -145,8 +145,8 @@ namespace ObmeDor.Views
             // decides the selected card and the title.
             foreach (var o in _product.Where(c => c.PRD_CODE.ToUpper().Equals(prd_code.ToUpper())).ToList())
             {
-                int x = _product.IndexOf(o);
-                cview.SelectedIndex = x;
+                int index = _product.IndexOf(o);
+                cview.SelectedIndex = index;
                 this.Title = o.PRD_NAME;
                 title1.Text = o.PRD_NAME;
             }
@@ -160,7 +160,6 @@ namespace ObmeDor.Views
             ProductDet details = e.Item as ProductDet;
             this.Title = details.PRD_NAME;
             title1.Text = details.PRD_NAME;
-            App.pKey = details.PRD_CODE;
             App.pKey = details.PRD_CODE;
         }
 
@@ -298,10 +297,10 @@ namespace ObmeDor.Views
                 var uriCart = new Uri(App.pUrl + "getCart.aspx?" + strRequest);
                 var response = await _client.GetStringAsync(uriCart);
                 var jResult = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response);
-                int s = System.Int16.Parse(jResult[0]["CNT"].ToString());
-                if (s != 0)
+                int count = System.Int16.Parse(jResult[0]["CNT"].ToString());
+                if (count != 0)
                 {
-                    cart.Text = s.ToString();
+                    cart.Text = count.ToString();
                     fcart.IsVisible = true;
                 }
                 else
@@ -344,9 +343,9 @@ namespace ObmeDor.Views
                     ProductDet details = _product.ElementAt(cview.SelectedIndex);
                     var _client = new HttpClient();
                     var strRequest = "unid=" + App.pDeviceId;
-                    strRequest = strRequest += "&prd_code=" + details.PRD_CODE;
-                    var uriAdPhone = new Uri(App.pUrl + "chkProduct.aspx?" + strRequest);
-                    var response = await _client.GetStringAsync(uriAdPhone);
+                    strRequest += "&prd_code=" + details.PRD_CODE;
+                    var uriProduct = new Uri(App.pUrl + "chkProduct.aspx?" + strRequest);
+                    var response = await _client.GetStringAsync(uriProduct);
                     var jResult = Newtonsoft.Json.JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response);
                     var res = byte.Parse(jResult[0]["status"].ToString());
 
@@ -515,7 +514,7 @@ namespace ObmeDor.Views
             ProductDet details = _product.ElementAt(cview.SelectedIndex);
             List<PrdImg> sPrdImg = new List<PrdImg>();
 
-            string imag = "";
+            string image = "";
             string sCode = "";
 
             sCode = details.PRD_CODE;
@@ -526,24 +525,24 @@ namespace ObmeDor.Views
             switch (selected)
             {
                 case 1:
-                    imag = details.IMG1;
+                    image = details.IMG1;
                     sCode += "_1";
                     break;
                 case 2:
-                    imag = details.IMG2;
+                    image = details.IMG2;
                     sCode += "_2";
                     break;
                 case 3:
-                    imag = details.IMG3;
+                    image = details.IMG3;
                     sCode += "_3";
                     break;
                 default:
-                    imag = details.IMG;
+                    image = details.IMG;
                     break;
             }
 
 
-            sPrdImg.Add(new PrdImg { PRD_IMG = imag, PRD_CODE = sCode });
+            sPrdImg.Add(new PrdImg { PRD_IMG = image, PRD_CODE = sCode });
             // The guard is cleared only after the push completes, so taps made during the
             // transition are ignored.
             if (isTap)

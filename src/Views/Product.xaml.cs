@@ -22,7 +22,7 @@ namespace ObmeDor.Views
             InitializeComponent();
             // Clearing pKey stops OnAppearing from scrolling to a product picked on an earlier
             // page.
-            App.pKey = ""; ;
+            App.pKey = "";
             BackButtonBehavior backButton = new BackButtonBehavior();
             backButton.Command = new Command(() =>
             {
@@ -70,16 +70,16 @@ namespace ObmeDor.Views
                 // showing.
                 fcart.IsVisible = false;
                 HttpClient webClient = new HttpClient();
-                String Url = "unid=" + App.pDeviceId;
-                var Cont = await webClient.GetStringAsync(App.pUrl + "getCart.aspx?" + Url);
-                var vList = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(Cont);
+                String strRequest = "unid=" + App.pDeviceId;
+                var response = await webClient.GetStringAsync(App.pUrl + "getCart.aspx?" + strRequest);
+                var result = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(response);
                 // Reads the count from the first row's "CNT" field. Int16.Parse throws above
                 // 32767, on an empty list, or on a non-numeric value. The empty catch then leaves
                 // the badge hidden.
-                int xCnt = Int16.Parse(vList[0]["CNT"].ToString());
-                if (xCnt != 0)
+                int count = Int16.Parse(result[0]["CNT"].ToString());
+                if (count != 0)
                 {
-                    cart.Text = xCnt.ToString();
+                    cart.Text = count.ToString();
                     fcart.IsVisible = true;
                 }
                 else
@@ -113,10 +113,10 @@ namespace ObmeDor.Views
             try
             {
                 HttpClient webClient = new HttpClient();
-                String Url = "unid=" + App.pDeviceId;
-                Url = Url + "&ntype=" + cType;
-                Url = Url + "&subcatg=" + cCode.ToString();
-                var content = await webClient.GetStringAsync(App.pUrl + "getPrdList.aspx?" + Url);
+                String strRequest = "unid=" + App.pDeviceId;
+                strRequest = strRequest + "&ntype=" + cType;
+                strRequest = strRequest + "&subcatg=" + cCode;
+                var content = await webClient.GetStringAsync(App.pUrl + "getPrdList.aspx?" + strRequest);
                 var itemsList = JsonConvert.DeserializeObject<List<Models.ProductDet>>(content);
                 // _product keeps the full unfiltered list that the search filters against. The
                 // ListView gets itemsList, which holds the same objects. So the PIMG set below is
@@ -163,20 +163,20 @@ namespace ObmeDor.Views
         {
             try
             {
-                List<Models.ProductDet> _product1;
+                List<Models.ProductDet> products;
                 if (!string.IsNullOrWhiteSpace(searchText))
                 {
                     // Case-insensitive containment match on the name. A product with a null
                     // PRD_NAME throws here and the error shows as an alert.
-                    _product1 = _product.Where(c => c.PRD_NAME.ToUpper().Contains(searchText.ToUpper())).ToList();
+                    products = _product.Where(c => c.PRD_NAME.ToUpper().Contains(searchText.ToUpper())).ToList();
                 }
                 else
                 {
-                    _product1 = _product.ToList();
+                    products = _product.ToList();
                 }
                 // A new list is assigned on every keystroke. Empty or whitespace text restores the
                 // full list.
-                lstProduct.ItemsSource = _product1.ToList();
+                lstProduct.ItemsSource = products;
             }
             catch (Exception ex)
             {

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using System.Text.RegularExpressions;
@@ -47,7 +46,7 @@ namespace ObmeDor.Views
             {
                 // A failed pattern match shows no alert and only re-enables the button. Example:
                 // "98765 43210" is rejected because it must be exactly ten digits.
-                chk = !Regex.Match(mobno.Text.ToString(), @"^([0-9]{10})$").Success;
+                chk = !Regex.Match(mobno.Text, @"^([0-9]{10})$").Success;
             }
             // PIN is checked only after the name and mobile number have passed, so the user sees
             // one alert at a time.
@@ -58,7 +57,6 @@ namespace ObmeDor.Views
                     this.DisplayAlert(App.pTitle, "Please enter PIN Code.", "Ok");
                     chk = true;
                 }
-                else { chk = false; }
             }
             if (!chk)
             {
@@ -343,9 +341,6 @@ namespace ObmeDor.Views
                     Byte resCode = Byte.Parse(result[0]["result"].ToString());
                     if (resCode == 1)
                     {
-                        // The first Title assignment is overwritten two lines later, so the page
-                        // ends up titled "Register".
-                        this.Title = App.pTitle;
                         register.IsVisible = true;
                         this.Title = "Register";
                         otpChk.IsVisible = false;
